@@ -1,0 +1,49 @@
+using System.Collections.Generic;
+using System.Linq;
+using Finkit.ManicTime.Client.Plugins;
+using Finkit.ManicTime.Client.Plugins.ListDescriptors;
+using Finkit.ManicTime.Common;
+using Finkit.ManicTime.Common.Servers.Repositories;
+using Finkit.ManicTime.Plugins;
+using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Plugins.Groups;
+using Finkit.ManicTime.Plugins.Timelines;
+using Finkit.ManicTime.Shared.AppSettings;
+using Finkit.ManicTime.Shared.DateTimeHelpers;
+using Finkit.ManicTime.Shared.ManicTimeGrammar;
+using Finkit.ManicTime.Shared.Serialization;
+using Finkit.ManicTime.Shared.Time;
+
+namespace ClientPlugins.Timelines.ExchangeCalendar
+{
+    public class ExchangeCalendarActivityFetcher : IActivityFetcher
+    {
+        private readonly ITimelineEntityFactory _timelineEntityFactory;
+        private readonly Office365Credentials _credentials;
+        private readonly Office365CalendarService _office365CalenderService;
+        private readonly IPE _ipe;
+        private readonly GlobalAppSettings _globalAppSettings;
+        public ExchangeCalendarActivityFetcher(ITimelineEntityFactory timelineEntityFactory,
+            Office365Credentials credentials,
+            Office365CalendarService office365CalenderService, IPE iIpe,
+            GlobalAppSettings globalAppSettings)
+        {
+            _timelineEntityFactory = timelineEntityFactory;
+            _credentials = credentials;
+            _office365CalenderService = office365CalenderService;
+            _ipe = iIpe;
+            _globalAppSettings = globalAppSettings;
+        }
+
+        public IEnumerable<Activity> Enumerate(Timeline timeline, int startDate, int endDate, string query,
+            DefaultNodeBehavior defaultNodeBehavior)
+        {
+            List<Activity> calendarData = _office365CalenderService.GetCalendarData(timeline, startDate, endDate);
+
+            foreach (var activity in calendarData.OrderByDescending(a => a.EndTime))
+            {
+                yield return activity;
+            }
+        }
+    }
+}

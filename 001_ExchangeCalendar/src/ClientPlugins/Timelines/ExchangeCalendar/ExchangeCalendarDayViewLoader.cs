@@ -1,0 +1,81 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Finkit.ManicTime.Client.Plugins;
+using Finkit.ManicTime.Client.Views.DayView;
+using Finkit.ManicTime.Common;
+using Finkit.ManicTime.Common.Servers.Repositories;
+using Finkit.ManicTime.Plugins;
+using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Plugins.Folders;
+using Finkit.ManicTime.Plugins.Groups;
+using Finkit.ManicTime.Plugins.Timelines;
+using Finkit.ManicTime.Shared.AppSettings;
+using Finkit.ManicTime.Shared.DateTimeHelpers;
+using Finkit.ManicTime.Shared.Extensions;
+using Finkit.ManicTime.Shared.Helpers;
+using Finkit.ManicTime.Shared.Resources;
+using Finkit.ManicTime.Shared.Serialization;
+using Finkit.ManicTime.Shared.Time;
+
+namespace ClientPlugins.Timelines.ExchangeCalendar
+{
+    public class ExchangeCalendarDayViewLoader : IDayViewLoader
+    {
+        private readonly ITimelineEntityFactory _timelineEntityFactory;
+        private readonly Office365Credentials _credentials;
+        private readonly Office365CalendarService _office365CalenderService;
+        private readonly IPE _ipe;
+        private readonly GlobalAppSettings _globalAppSettings;
+
+        public ExchangeCalendarDayViewLoader(ITimelineEntityFactory timelineEntityFactory,
+            Office365Credentials credentials,
+            Office365CalendarService office365CalenderService, IPE iIpe,
+            GlobalAppSettings globalAppSettings)
+        {
+            _timelineEntityFactory = timelineEntityFactory;
+            _credentials = credentials;
+            _office365CalenderService = office365CalenderService;
+            _ipe = iIpe;
+            _globalAppSettings = globalAppSettings;
+        }
+
+        public void BeginLoad(Dictionary<Timeline, object> timelinesWithTimestamps,
+                              DateTime fromLocalTime,
+                              DateTime toLocalTime,
+                              Action<Dictionary<Timeline, DayViewLoadResult>, Exception> onLoadComplete)
+        {
+            ThreadHelper.QueueUserWorkItem(() =>
+            {
+                Dictionary<Timeline, DayViewLoadResult> result =
+                    timelinesWithTimestamps.Keys.ToDictionary(a => a, a => (DayViewLoadResult)null);
+
+                foreach (Timeline timeline in result.Keys.ToList())
+                {
+                    try
+                    {
+                        Activity[] calendarData = _office365CalenderService.GetCalendarData(timeline, fromLocalTime.ToUnixTimeMilliseconds(), toLocalTime.ToUnixTimeMilliseconds()).ToArray();
+
+                        result[timeline] = new(
+                            calendarData,
+                            new Folder[0],
+                            null);
+                    }
+                    catch (Exception e)
+                    {
+                        Console.WriteLine(e);
+                    }
+                    finally
+                    {
+                        if (result[timeline] == null)
+                        {
+                            result[timeline] = new();
+                        }
+                    }
+                }
+
+                onLoadComplete(result, null);
+            });
+        }
+    }
+}

@@ -1,0 +1,27 @@
+using Finkit.ManicTime.Plugins.Timelines;
+using System;
+using System.Collections.Concurrent;
+using System.Security.Cryptography.X509Certificates;
+
+namespace ClientPlugins.Timelines.GoogleCalendar
+{
+	public class GoogleCalendarTimeline : Timeline
+    {
+        public GoogleCalendarTimeline(TimelineType timelineType, string typeName, string genericTypeName, Func<Timeline, string> getDefaultDisplayName)
+            : base(timelineType, typeName, genericTypeName, getDefaultDisplayName)
+        {
+        }
+
+        public int GroupColor
+        {
+            get { return GetPropertyValueOrDefault<int>("color"); }
+			set { Properties["color"] = value; }
+		}
+
+		public string[] CalendarsToShow
+        {
+            get { return GetPropertyValueOrDefault("calendars_to_show", (string[])null); }
+            set { Properties["calendars_to_show"] = value; }
+        }
+    }
+}
