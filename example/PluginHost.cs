@@ -1,0 +1,90 @@
+using System.Reflection;
+using Finkit.ManicTime.Shared.Plugins;
+using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
+using ManicTime;
+using ManicTime.Client.Tracker.EventTracking.Handlers.StatusTracking;
+using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
+
+namespace Example;
+
+/// <summary>Loads the plug-ins as the host does: configurators fill one container, then [Plugin] classes are created from it.</summary>
+public sealed class PluginHost : IDisposable
+{
+    public PluginHost(string dataDir)
+    {
+        DataDir = dataDir;
+        Directory.CreateDirectory(dataDir);
+        var assembly = Assembly.Load("Plugins");
+        var assemblyDir = Path.GetDirectoryName(assembly.Location)!;
+
+        var services = new ServiceCollection();
+        services.AddLogging(builder => builder
+            .AddConsole(options => options.LogToStandardErrorThreshold = LogLevel.Trace)
+            .SetMinimumLevel(LogLevel.Information));
+
+        foreach (var type in assembly.GetTypes().Where(t => typeof(IServiceConfigurator).IsAssignableFrom(t) && !t.IsAbstract))
+        {
+            var constructor = type.GetConstructors().Single();
+            var arguments = constructor.GetParameters()
+                .Select(_ => (object)new PluginContext(assemblyDir, Path.Combine(dataDir, "Plugins", type.Namespace!)))
+                .ToArray();
+            ((IServiceConfigurator)constructor.Invoke(arguments)).ConfigureServices(services);
+        }
+
+        Services = services.BuildServiceProvider();
+        Plugins = assembly.GetTypes()
+            .Where(t => t.GetCustomAttribute<PluginAttribute>() != null)
+            .Select(CreatePlugin)
+            .ToArray();
+    }
+
+    public string DataDir { get; }
+
+    public ServiceProvider Services { get; }
+
+    public IReadOnlyList<object> Plugins { get; }
+
+    /// <summary>The document retrievers in their call order.</summary>
+    public IEnumerable<IDocumentRetreiver> DocumentRetreivers =>
+        Services.GetServices<IDocumentRetreiver>()
+            .OrderBy(r => r.GetType().GetCustomAttribute<DocumentRetreiverAttribute>()?.CallOrder ?? 0);
+
+    /// <summary>The status providers, highest priority first.</summary>
+    public IEnumerable<IApplicationStatusProvider> StatusProviders =>
+        Services.GetServices<IApplicationStatusProvider>()
+            .OrderByDescending(p => p.GetType().GetCustomAttribute<ApplicationStatusProviderAttribute>()?.ApplicationStatusPriority
+                                    ?? ApplicationStatusPriority.Medium);
+
+    public DocumentInfo? GetDocument(ApplicationInfo application) =>
+        DocumentRetreivers.Select(r => r.GetDocument(application)).FirstOrDefault(d => d != null);
+
+    public ApplicationStatus? GetStatus(ActiveProcess process, nint windowHandle) =>
+        StatusProviders.Select(p => p.GetApplicationStatus(process, windowHandle)).FirstOrDefault(s => s != null);
+
+    private object CreatePlugin(Type type)
+    {
+        var constructor = type.GetConstructors().Single();
+        var arguments = constructor.GetParameters().Select(p => Resolve(p.ParameterType)).ToArray();
+        return constructor.Invoke(arguments);
+    }
+
+    private object Resolve(Type type)
+    {
+        if (!type.IsGenericType || type.GetGenericTypeDefinition() != typeof(Func<>))
+            return Services.GetRequiredService(type);
+
+        var resolved = typeof(ServiceProviderServiceExtensions).GetMethods()
+            .Single(m => m.Name == nameof(ServiceProviderServiceExtensions.GetRequiredService) && m.IsGenericMethod)
+            .MakeGenericMethod(type.GetGenericArguments()[0]);
+        return Delegate.CreateDelegate(type, Services, resolved);
+    }
+
+    public void Dispose()
+    {
+        foreach (var plugin in Plugins.OfType<IDisposable>())
+            plugin.Dispose();
+        Services.Dispose();
+    }
+}

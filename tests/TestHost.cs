@@ -1,0 +1,35 @@
+using Example;
+using ManicTime.Client.Tracker.EventTracking.Handlers.StatusTracking;
+using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
+
+namespace Tests;
+
+/// <summary>The plug-ins, loaded once per test run as the example loads them (the socket part listens on a fixed port).</summary>
+public static class TestHost
+{
+    public static string Root { get; } = Directory.CreateTempSubdirectory("plugin-tests").FullName;
+
+    /// <summary>Stands for the user's application data folder (XDG_CONFIG_HOME here).</summary>
+    public static string AppData { get; } = Path.Combine(Root, "config");
+
+    private static readonly Lazy<PluginHost> LazyHost = new(() =>
+    {
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", AppData);
+        return new PluginHost(Path.Combine(Root, "data"));
+    });
+
+    public static PluginHost Host => LazyHost.Value;
+
+    public static DocumentInfo? Document(string process, string title, int? version = null, int processId = 1, nint handle = 1) =>
+        Host.GetDocument(new ApplicationInfo
+        {
+            ProcessName = process,
+            ProcessId = processId,
+            WindowTitle = title,
+            WindowHandle = handle,
+            ProductMajorPart = version
+        });
+
+    public static ApplicationStatus? Status(string process, int? version = null, int processId = 1, nint handle = 1) =>
+        Host.GetStatus(new ActiveProcess { ProcessName = process, ProcessId = processId, ProductMajorPart = version }, handle);
+}
