@@ -1,4 +1,5 @@
 using Example;
+using Host;
 using ManicTime.Client.Tracker.EventTracking.Handlers.StatusTracking;
 using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
 
@@ -19,6 +20,14 @@ public static class TestHost
     });
 
     public static PluginHost Host => LazyHost.Value;
+
+    /// <summary>Puts these windows on the stand-in's screen (tests that do so share the "Desktop" collection).</summary>
+    public static void LoadDesktop(string windowsXml)
+    {
+        var path = Path.Combine(Root, "desktop.xml");
+        File.WriteAllText(path, $"<Desktop>{windowsXml}</Desktop>");
+        Desktop.Load(path);
+    }
 
     public static DocumentInfo? Document(string process, string title, int? version = null, int processId = 1, nint handle = 1) =>
         Host.GetDocument(new ApplicationInfo

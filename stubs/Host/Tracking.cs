@@ -74,6 +74,13 @@ namespace ManicTime.Client.Tracker.Win.EventTracking.Publishers.ApplicationTrack
 
         protected abstract DocumentInfo? GetDocumentInfo(ApplicationInfo application);
     }
+
+    public interface IAutomationDocumentRetreiver
+    {
+        bool TestRules(nint windowHandle);
+
+        DocumentInfo? GetDocumentFromProcess(nint windowHandle);
+    }
 }
 
 namespace ManicTime.Client.Tracker.EventTracking.Handlers.StatusTracking

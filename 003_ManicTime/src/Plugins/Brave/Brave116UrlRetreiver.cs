@@ -38,7 +38,7 @@ public class Brave116UrlRetreiver : IDocumentRetreiver
         return null;
       }
 
-    private static bool IsSupportedVersion( string processName, int? majorVersion, string windowTitle )
+    protected virtual bool IsSupportedVersion( string processName, int? majorVersion, string windowTitle )
       {
         if (!BraveHelpers.ProcessNameIsEqualBrave (processName))
         {

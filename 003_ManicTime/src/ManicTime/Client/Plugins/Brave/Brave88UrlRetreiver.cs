@@ -35,7 +35,7 @@ public class Brave88UrlRetreiver : IDocumentRetreiver
         return null;
       }
 
-    private static bool IsSupportedVersion( string processName, int? majorVersion, string windowTitle )
+    protected virtual bool IsSupportedVersion( string processName, int? majorVersion, string windowTitle )
       {
         if (!BraveHelpers.ProcessNameIsEqualBrave (processName))
             return false;

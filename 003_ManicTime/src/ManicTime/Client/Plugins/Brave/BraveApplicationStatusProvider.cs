@@ -51,7 +51,7 @@ public class BraveApplicationStatusProvider : IApplicationStatusProvider
         return IsProfileWindow( windowHandle ) ? ApplicationStatus.Inactive : ApplicationStatus.Active;
       }
 
-    private static bool IsSupportedVersion( string processName, int? majorVersion )
+    protected virtual bool IsSupportedVersion( string processName, int? majorVersion )
       {
         if ( !BraveHelpers.ProcessNameIsEqualBrave( processName ) )
             return false;
