@@ -156,7 +156,7 @@ public class NewOutlookRetreiver : DocumentRetreiverBase
             return null;
 
         var index = name.IndexOfAny(AddressSeparators);
-        var result = index >= 0 ? name[(index + 1)..].TrimStart() : name;
+        var result = index >= 0 ? name[(index + 1)..].TrimStart().TrimEnd('>', '"', ' ') : name;
         return result.Length <= 0 ? null : result;
     }
 }
