@@ -107,3 +107,48 @@ namespace Finkit.ManicTime.Shared.Constants
         public const string Firefox = "Firefox";
     }
 }
+
+namespace Finkit.ManicTime.Shared
+{
+    public static class WindowsConstants
+    {
+        /// <summary>Below the user's application data folder.</summary>
+        public const string JumplistBackupsPath = @"Microsoft\Windows\Recent\AutomaticDestinations";
+        public const string JumpListFileExtension = "*.automaticDestinations-ms";
+        public const string ExplorerAppId = "f01b4d95cf55d32a";
+        public const string ExplorerAppIdAtDesktop = "5f7b5f1e01b83767";
+    }
+}
+
+namespace Finkit.ManicTime.Shared.Helpers
+{
+    public static class IOHelper
+    {
+        /// <summary>Runs the action, trying again a few times while it fails with an I/O error (a file being written, say).</summary>
+        public static void PerformIOActionWithRetry(Action action)
+        {
+            for (var attempt = 1; ; attempt++)
+            {
+                try
+                {
+                    action();
+                    return;
+                }
+                catch (IOException) when (attempt < 3)
+                {
+                    Thread.Sleep(100);
+                }
+            }
+        }
+    }
+}
+
+namespace Finkit.ManicTime.Shared.TimeProviders
+{
+    public class Clock
+    {
+        public static Clock System { get; } = new();
+
+        public DateTime DateTimeToday() => DateTime.Today;
+    }
+}
