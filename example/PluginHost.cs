@@ -1,7 +1,14 @@
 using System.Reflection;
+using Finkit.ManicTime.Client.Plugins;
+using Finkit.ManicTime.Client.Timelines.Messaging;
+using Finkit.ManicTime.Client.Views;
+using Finkit.ManicTime.Common.Servers.Repositories;
+using Finkit.ManicTime.Plugins;
+using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared.AppSettings;
 using Finkit.ManicTime.Shared.Plugins;
 using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
+using Host;
 using ManicTime;
 using ManicTime.Client.Tracker.EventTracking.Handlers.StatusTracking;
 using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
@@ -17,32 +24,40 @@ public sealed class PluginHost : IDisposable
     {
         DataDir = dataDir;
         Directory.CreateDirectory(dataDir);
-        var assembly = Assembly.Load("Plugins");
-        var assemblyDir = Path.GetDirectoryName(assembly.Location)!;
+        var types = LoadableTypes(Assembly.Load("Plugins"));
 
         var services = new ServiceCollection();
         services.AddLogging(builder => builder
             .AddConsole(options => options.LogToStandardErrorThreshold = LogLevel.Trace)
             .SetMinimumLevel(LogLevel.Information));
         services.AddSingleton(new GlobalAppSettings(dataDir));
+        services.AddSingleton<TimelineRegistry>();
+        services.AddSingleton<ITimelineTypeRegistry>(p => p.GetRequiredService<TimelineRegistry>());
+        services.AddSingleton<ISourceTypeRegistry>(p => p.GetRequiredService<TimelineRegistry>());
+        services.AddSingleton<ITimelineFactory>(p => p.GetRequiredService<TimelineRegistry>());
+        services.AddSingleton<ITimelineEntityFactory>(p => p.GetRequiredService<TimelineRegistry>());
+        services.AddSingleton<ITranslator, Translator>();
+        services.AddSingleton<IPE, PlainPE>();
+        services.AddSingleton<TimelinesMessageClient>();
+        services.AddSingleton(TimeProvider.System);
 
-        foreach (var type in assembly.GetTypes().Where(t => typeof(IServiceConfigurator).IsAssignableFrom(t) && !t.IsAbstract))
+        foreach (var type in types.Where(t => typeof(IServiceConfigurator).IsAssignableFrom(t) && !t.IsAbstract))
         {
             var constructor = type.GetConstructors().Single();
-            var arguments = constructor.GetParameters()
-                .Select(_ => (object)new PluginContext(assemblyDir, Path.Combine(dataDir, "Plugins", type.Namespace!)))
-                .ToArray();
+            var arguments = constructor.GetParameters().Select(_ => (object)Context(type)).ToArray();
             ((IServiceConfigurator)constructor.Invoke(arguments)).ConfigureServices(services);
         }
 
         Services = services.BuildServiceProvider();
-        Plugins = assembly.GetTypes()
+        Plugins = types
             .Where(t => t.GetCustomAttribute<PluginAttribute>() != null)
             .Select(CreatePlugin)
             .ToArray();
     }
 
     public string DataDir { get; }
+
+    public TimelineRegistry Timelines => Services.GetRequiredService<TimelineRegistry>();
 
     public ServiceProvider Services { get; }
 
@@ -68,9 +83,28 @@ public sealed class PluginHost : IDisposable
     private object CreatePlugin(Type type)
     {
         var constructor = type.GetConstructors().Single();
-        var arguments = constructor.GetParameters().Select(p => Resolve(p.ParameterType)).ToArray();
+        var arguments = constructor.GetParameters()
+            .Select(p => p.ParameterType == typeof(PluginContext) ? Context(type) : Resolve(p.ParameterType))
+            .ToArray();
         return constructor.Invoke(arguments);
     }
+
+    /// <summary>The assembly's types but those that need WPF, which doesn't run here (the wizards' views).</summary>
+    private static Type[] LoadableTypes(Assembly assembly)
+    {
+        try
+        {
+            return assembly.GetTypes();
+        }
+        catch (ReflectionTypeLoadException exception)
+        {
+            return exception.Types.OfType<Type>().ToArray();
+        }
+    }
+
+    /// <summary>The context of the part a type belongs to: a part is a namespace.</summary>
+    private PluginContext Context(Type type) =>
+        new(type.Namespace!, Path.GetDirectoryName(type.Assembly.Location)!, Path.Combine(DataDir, "Plugins", type.Namespace!));
 
     private object Resolve(Type type)
     {

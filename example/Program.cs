@@ -7,7 +7,12 @@ namespace Example;
 
 public static class Program
 {
-    private const string Usage = "usage: Example track DESKTOP.xml [--data DIR]";
+    private const string Usage = """
+        usage: Example track DESKTOP.xml [--data DIR]
+               Example day TIMELINE.json DATE [--data DIR]
+               Example fetch TIMELINE.json FROM TO [--data DIR]
+        dates as yyyy-MM-dd
+        """;
 
     public static int Main(string[] args)
     {
@@ -25,6 +30,30 @@ public static class Program
             using var host = new PluginHost(dataDir);
             Track(host, arguments[1]);
             return 0;
+        }
+
+        if (arguments.Count == 3 && arguments[0] == "day")
+        {
+            using var host = new PluginHost(dataDir);
+            var (activities, error) = TimelineCommands.Day(host, TimelineCommands.LoadTimeline(host, arguments[1]), TimelineCommands.ParseDate(arguments[2]));
+            Print(activities, error);
+            return error == null ? 0 : 1;
+        }
+
+        if (arguments.Count == 4 && arguments[0] == "fetch")
+        {
+            using var host = new PluginHost(dataDir);
+            var timeline = TimelineCommands.LoadTimeline(host, arguments[1]);
+            try
+            {
+                Print(TimelineCommands.Fetch(host, timeline, TimelineCommands.ParseDate(arguments[2]), TimelineCommands.ParseDate(arguments[3])).ToArray(), null);
+                return 0;
+            }
+            catch (Exception exception)
+            {
+                Print([], exception);
+                return 1;
+            }
         }
 
         Console.Error.WriteLine(Usage);
@@ -53,6 +82,16 @@ public static class Program
                 shown[handle] = line;
             }
         } while (!stop.Wait(TimeSpan.FromSeconds(1)));
+    }
+
+    private static void Print(IReadOnlyCollection<Finkit.ManicTime.Plugins.Activities.Activity> activities, Exception? error)
+    {
+        foreach (var activity in activities)
+            Console.WriteLine(TimelineCommands.Describe(activity));
+        if (error != null)
+            Console.WriteLine("error: " + error.Message);
+        else if (activities.Count == 0)
+            Console.WriteLine("no activities");
     }
 
     /// <summary>One line with the document and status the plug-ins give for a window of the desktop file.</summary>

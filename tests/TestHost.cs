@@ -13,13 +13,34 @@ public static class TestHost
     /// <summary>Stands for the user's application data folder (XDG_CONFIG_HOME here).</summary>
     public static string AppData { get; } = Path.Combine(Root, "config");
 
+    /// <summary>The repository's folder, where the stand-ins' data files are.</summary>
+    public static string RepositoryDir { get; } = FindRepositoryDir(AppContext.BaseDirectory);
+
+    /// <summary>The calendar web services stand-in over stubs/calendars.json, two items a page so that paging is followed.</summary>
+    public static CalendarServer.CalendarServer Calendars { get; } = StartCalendars();
+
     private static readonly Lazy<PluginHost> LazyHost = new(() =>
     {
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", AppData);
+        Environment.SetEnvironmentVariable(ManicTime.Office365Calendar.DataAccessApi.BaseAddressSetting, Calendars.GraphAddress);
         return new PluginHost(Path.Combine(Root, "data"));
     });
 
     public static PluginHost Host => LazyHost.Value;
+
+    private static string FindRepositoryDir(string dir) =>
+        File.Exists(Path.Combine(dir, "Plugins.csproj")) ? dir : FindRepositoryDir(Path.GetDirectoryName(dir)!);
+
+    private static CalendarServer.CalendarServer StartCalendars()
+    {
+        var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        var server = new CalendarServer.CalendarServer(Path.Combine(RepositoryDir, "stubs", "calendars.json"), port, pageSize: 2);
+        server.Start();
+        return server;
+    }
 
     /// <summary>Puts these windows on the stand-in's screen (tests that do so share the "Desktop" collection).</summary>
     public static void LoadDesktop(string windowsXml)

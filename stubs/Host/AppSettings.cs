@@ -8,7 +8,7 @@ namespace Finkit.ManicTime.Shared.AppSettings
         public const string Interop_JumpListIndexEnabled = "Interop_JumpListIndexEnabled";
     }
 
-    public interface IGlobalAppSettingsSnapshot
+    public interface IGlobalAppSettingsSnapshot : IDisposable
     {
         T? Get<T>(string name);
 
@@ -48,6 +48,10 @@ namespace Finkit.ManicTime.Shared.AppSettings
             public T? Get<T>(string name) => values.TryGetValue(name, out var value) ? value.Deserialize<T>() : default;
 
             public string DataDir() => dataDir;
+
+            public void Dispose()
+            {
+            }
         }
     }
 }

@@ -11,12 +11,15 @@ namespace Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager
 {
     public class PluginContext
     {
-        public PluginContext(string assemblyDir, string contentDir)
+        public PluginContext(string spec, string assemblyDir, string contentDir)
         {
+            Spec = spec;
             AssemblyDir = assemblyDir;
             ContentDir = contentDir;
         }
 
+        /// <summary>Names the part.</summary>
+        public string Spec { get; }
         public string AssemblyDir { get; }
         public string ContentDir { get; }
     }

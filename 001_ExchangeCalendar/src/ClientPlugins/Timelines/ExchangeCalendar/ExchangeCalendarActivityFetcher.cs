@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using Finkit.ManicTime.Client.Plugins;
-using Finkit.ManicTime.Client.Plugins.ListDescriptors;
 using Finkit.ManicTime.Common;
 using Finkit.ManicTime.Common.Servers.Repositories;
 using Finkit.ManicTime.Plugins;
@@ -9,9 +8,8 @@ using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Groups;
 using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared.AppSettings;
-using Finkit.ManicTime.Shared.DateTimeHelpers;
+using Finkit.ManicTime.Shared.DayStartShifting;
 using Finkit.ManicTime.Shared.ManicTimeGrammar;
-using Finkit.ManicTime.Shared.Serialization;
 using Finkit.ManicTime.Shared.Time;
 
 namespace ClientPlugins.Timelines.ExchangeCalendar
@@ -38,11 +36,23 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         public IEnumerable<Activity> Enumerate(Timeline timeline, int startDate, int endDate, string query,
             DefaultNodeBehavior defaultNodeBehavior)
         {
-            List<Activity> calendarData = _office365CalenderService.GetCalendarData(timeline, startDate, endDate);
+            var exchangeTimeline = (ExchangeCalendarTimeline)timeline;
+            if (exchangeTimeline.AccessToken != null)
+                _credentials.SetGlobalCredentialsFromTimelineOptions(exchangeTimeline);
 
-            foreach (var activity in calendarData.OrderByDescending(a => a.EndTime))
+            var dayStartShift = _globalAppSettings.GetSnapshot().GetDayStartShift();
+            for (var day = endDate; day >= startDate; day--)
             {
-                yield return activity;
+                Activity[] calendarData = ExchangeCalendarImporter.GetEvents(exchangeTimeline,
+                    () => _timelineEntityFactory.Create<Group>(timeline),
+                    () => _timelineEntityFactory.Create<Activity>(timeline),
+                    day.AsStartDateTime(dayStartShift), day.AsEndDateTime(dayStartShift),
+                    _office365CalenderService, _ipe.Decrypt, (TimeSpan)dayStartShift);
+
+                foreach (var activity in calendarData.OrderByDescending(a => a.EndTime))
+                {
+                    yield return activity;
+                }
             }
         }
     }

@@ -11,11 +11,8 @@ using Finkit.ManicTime.Plugins.Folders;
 using Finkit.ManicTime.Plugins.Groups;
 using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared.AppSettings;
-using Finkit.ManicTime.Shared.DateTimeHelpers;
-using Finkit.ManicTime.Shared.Extensions;
+using Finkit.ManicTime.Shared.DayStartShifting;
 using Finkit.ManicTime.Shared.Helpers;
-using Finkit.ManicTime.Shared.Resources;
-using Finkit.ManicTime.Shared.Serialization;
 using Finkit.ManicTime.Shared.Time;
 
 namespace ClientPlugins.Timelines.ExchangeCalendar
@@ -54,7 +51,15 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                 {
                     try
                     {
-                        Activity[] calendarData = _office365CalenderService.GetCalendarData(timeline, fromLocalTime.ToUnixTimeMilliseconds(), toLocalTime.ToUnixTimeMilliseconds()).ToArray();
+                        var exchangeTimeline = (ExchangeCalendarTimeline)timeline;
+                        if (exchangeTimeline.AccessToken != null)
+                            _credentials.SetGlobalCredentialsFromTimelineOptions(exchangeTimeline);
+
+                        Activity[] calendarData = ExchangeCalendarImporter.GetEvents(exchangeTimeline,
+                            () => _timelineEntityFactory.Create<Group>(timeline),
+                            () => _timelineEntityFactory.Create<Activity>(timeline),
+                            fromLocalTime, toLocalTime, _office365CalenderService, _ipe.Decrypt,
+                            (TimeSpan)_globalAppSettings.GetSnapshot().GetDayStartShift());
 
                         result[timeline] = new(
                             calendarData,

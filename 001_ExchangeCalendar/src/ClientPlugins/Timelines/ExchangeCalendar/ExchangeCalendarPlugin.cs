@@ -2,7 +2,6 @@
 
 using System;
 using Finkit.ManicTime.Plugins;
-using Finkit.ManicTime.Client.ActivityTimelines;
 using Finkit.ManicTime.Client.Plugins;
 using Finkit.ManicTime.Client.Views;
 using Finkit.ManicTime.Client.Views.DayView;

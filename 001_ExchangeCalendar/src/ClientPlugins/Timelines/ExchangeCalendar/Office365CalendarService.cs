@@ -1,8 +1,6 @@
 using Finkit.ManicTime.Client.Main.Logic;
 using Finkit.ManicTime.Client.Timelines.Messaging;
-using Finkit.ManicTime.Common.Collections;
 using Finkit.ManicTime.Shared.Helpers;
-using Finkit.ManicTime.Shared.Settings;
 using Finkit.ManicTime.Shared.TimeProviders;
 using ManicTime.Office365Calendar;
 using ManicTime.Office365Calendar.Models;

@@ -248,8 +248,8 @@ public class AddExchangeCalendarSourceTimelineViewModel : WizardModel<TimelineEd
 			ExchangeCalendarTimeline exchangeTimeline;
 			if (base.State.EditedTimeline == null)
 			{
-				exchangeTimeline = (ExchangeCalendarTimeline)g.Create("ClientPlugins.Timelines.ExchangeCalendar.ExchangeCalendarTimeline", "ClientPlugins.Timelines.ExchangeCalendar.ExchangeCalendarTimeline");
-				exchangeTimeline.SourceTypeName = "ClientPlugins.Timelines.ExchangeCalendar.ExchangeCalendarTimeline";
+				exchangeTimeline = (ExchangeCalendarTimeline)g.Create(ExchangeCalendarLoaderPluginConstants.TimelineTypeName, ExchangeCalendarLoaderPluginConstants.TimelineTypeName);
+				exchangeTimeline.SourceTypeName = ExchangeCalendarLoaderPluginConstants.SourceTypeName;
 			}
 			else
 			{

@@ -1,0 +1,5 @@
+using ManicTime.Office365Calendar.Models;
+
+namespace ManicTime.Office365Calendar;
+
+public record CalendarWithItems(Office365CalendarData CalendarData, CalendarItem[] Items);
