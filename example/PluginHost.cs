@@ -6,6 +6,7 @@ using Finkit.ManicTime.Common.Servers.Repositories;
 using Finkit.ManicTime.Plugins;
 using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared.AppSettings;
+using Finkit.ManicTime.Shared.DayStartShifting;
 using Finkit.ManicTime.Shared.Plugins;
 using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
 using Host;
@@ -30,7 +31,9 @@ public sealed class PluginHost : IDisposable
         services.AddLogging(builder => builder
             .AddConsole(options => options.LogToStandardErrorThreshold = LogLevel.Trace)
             .SetMinimumLevel(LogLevel.Information));
-        services.AddSingleton(new GlobalAppSettings(dataDir));
+        var settings = new GlobalAppSettings(dataDir);
+        DateTimeHelper.DayStartShift = (TimeSpan)settings.GetSnapshot().GetDayStartShift();
+        services.AddSingleton(settings);
         services.AddSingleton<TimelineRegistry>();
         services.AddSingleton<ITimelineTypeRegistry>(p => p.GetRequiredService<TimelineRegistry>());
         services.AddSingleton<ISourceTypeRegistry>(p => p.GetRequiredService<TimelineRegistry>());

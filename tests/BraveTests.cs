@@ -42,7 +42,7 @@ public class BraveTests
         Assert.Null(Url(2, 80));
         Assert.Null(Url(3, null));
         Assert.Null(Url(4, 80));
-        Assert.Null(TestHost.Document("chrome", "Page - Brave", 80, 2, 2));
+        Assert.Null(TestHost.Document("notepad", "Page - Brave", 80, 2, 2));
     }
 
     [Fact]
@@ -84,6 +84,6 @@ public class BraveTests
         Assert.Equal(ApplicationStatus.Active, TestHost.Status("brave", 80, 4, 4));
         Assert.Equal(ApplicationStatus.Active, TestHost.Status("brave", 80, 5, 5));
         Assert.Equal(ApplicationStatus.Inactive, TestHost.Status("brave", 80, 6, 6));
-        Assert.Null(TestHost.Status("chrome", 80, 4, 4));
+        Assert.Null(TestHost.Status("notepad", 80, 4, 4));
     }
 }

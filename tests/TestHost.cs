@@ -23,6 +23,7 @@ public static class TestHost
     {
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", AppData);
         Environment.SetEnvironmentVariable(ManicTime.Office365Calendar.DataAccessApi.BaseAddressSetting, Calendars.GraphAddress);
+        Environment.SetEnvironmentVariable(ClientPlugins.Timelines.GoogleCalendar.GoogleCalendarService.BaseAddressSetting, Calendars.GoogleAddress);
         return new PluginHost(Path.Combine(Root, "data"));
     });
 

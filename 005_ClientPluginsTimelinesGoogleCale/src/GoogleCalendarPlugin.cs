@@ -1,7 +1,11 @@
-using Finkit.ManicTime.Localization;
+using System;
+using ClientPlugins.Timelines.GoogleCalendar.Wizard;
+using Finkit.ManicTime.Client.Plugins;
+using Finkit.ManicTime.Common;
 using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared.Plugins;
+using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
 using ManicTime.GoogleCalendar;
 
 namespace ClientPlugins.Timelines.GoogleCalendar
@@ -11,12 +15,45 @@ namespace ClientPlugins.Timelines.GoogleCalendar
     {
         public const string SourceTypeName = "ManicTime/GoogleCalendar";
         public const string TimelineTypeName = "ManicTime/GoogleCalendar";
+        public const string DefaultFolderName = "Google Calendar";
 
 
         private const string GOOGLECALENDAR_NAME = "ManicTime.Plugin.GoogleCalendar.Name";
         
-        public GoogleCalendarPlugin(TimelineType timelineType, Finkit.ManicTime.Plugins.ITranslator translator)
+        public GoogleCalendarPlugin(
+            Finkit.ManicTime.Plugins.ITranslator translator,
+            ITimelineTypeRegistry timelineTypeRegistry,
+            ISourceTypeRegistry sourceTypeRegistry,
+            PluginContext pluginContext,
+            GoogleCalendarDayViewLoader loader,
+            Func<AddGoogleCalendarTimelineViewModel> createAddGoogleCalendarTimelineViewModel,
+            GoogleCalendarActivityFetcher googleCalendarActivityFetcher)
         {
+            TimelineType timelineType = new TimelineType(
+                pluginContext.Spec,
+                TimelineTypeName,
+                () => translator.GetTranslation(GOOGLECALENDAR_NAME))
+                .WithAllowMultipleInstances(true);
+
+            timelineTypeRegistry.RegisterTimeline(timelineType);
+
+            timelineTypeRegistry.RegisterTimelineFactory<GoogleCalendarTimeline>(
+                TimelineTypeName,
+                () => new GoogleCalendarTimeline(
+                    timelineType,
+                    SourceTypeName,
+                    "Person",
+                    timeline => timeline.TimelineType.GetDefaultDisplayName()));
+
+            timelineTypeRegistry.RegisterTimelineEntityFactory<SingleGroupActivity>(TimelineTypeName, () => new SingleGroupActivity());
+
+            sourceTypeRegistry.RegisterSourceType(new SourceType(SourceTypeName, () => translator.GetTranslation(GOOGLECALENDAR_NAME), 8)
+                .WithHelpTopic(WebTopics.HelpAddGoogleTimeline)
+                .WithGetDescription(() => translator.GetTranslation("ManicTime.Plugin.GoogleCalendar.Description")));
+            sourceTypeRegistry.RegisterDayViewLoader(SourceTypeName, loader);
+            sourceTypeRegistry.RegisterActivityFetcher(SourceTypeName, googleCalendarActivityFetcher);
+            sourceTypeRegistry.RegisterAddTimelineViewModelFactory(SourceTypeName, createAddGoogleCalendarTimelineViewModel);
+
             translator.AddTranslation("en", GOOGLECALENDAR_NAME, "Google Calendar");
             translator.AddTranslation("cs", GOOGLECALENDAR_NAME, "Google kalendář");
             translator.AddTranslation("zh-Hans", GOOGLECALENDAR_NAME, "Google Calendar");

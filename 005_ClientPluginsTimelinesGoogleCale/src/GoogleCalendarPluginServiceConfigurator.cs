@@ -12,5 +12,6 @@ public class GoogleCalendarPluginServiceConfigurator(PluginContext pluginContext
         services.AddSingleton<GoogleCalendarActivityFetcher>();
         services.AddSingleton<GoogleCalendarDayViewLoader>();
         services.AddSingleton<GoogleCalendarImporter>();
+        services.AddTransient<Wizard.AddGoogleCalendarTimelineViewModel>();
     }
 }

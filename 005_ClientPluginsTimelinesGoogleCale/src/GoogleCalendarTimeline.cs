@@ -7,6 +7,9 @@ namespace ClientPlugins.Timelines.GoogleCalendar
 {
 	public class GoogleCalendarTimeline : Timeline
     {
+        /// <summary>The timeline type and source type the plugin registers.</summary>
+        public const string PluginName = GoogleCalendarPlugin.TimelineTypeName;
+
         public GoogleCalendarTimeline(TimelineType timelineType, string typeName, string genericTypeName, Func<Timeline, string> getDefaultDisplayName)
             : base(timelineType, typeName, genericTypeName, getDefaultDisplayName)
         {

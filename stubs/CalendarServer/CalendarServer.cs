@@ -1,4 +1,4 @@
-// Stand-in of the calendar web services: Microsoft Graph's calendar routes on loopback, over the calendars and events of a JSON data file.
+// Stand-in of the calendar web services: Microsoft Graph's and Google Calendar's calendar routes on loopback, over the calendars and events of a JSON data file.
 using System.Globalization;
 using System.Net;
 using System.Text;
@@ -26,6 +26,9 @@ public sealed class CalendarServer : IDisposable
     /// <summary>Where Microsoft Graph's v1.0 routes are served.</summary>
     public string GraphAddress => BaseAddress + "v1.0/";
 
+    /// <summary>Where Google Calendar's v3 routes are served.</summary>
+    public string GoogleAddress => BaseAddress + "calendar/v3/";
+
     public void Start()
     {
         _listener.Start();
@@ -50,8 +53,8 @@ public sealed class CalendarServer : IDisposable
     private void Answer(HttpListenerContext context)
     {
         var request = context.Request;
-        var (status, body) = request.Url!.AbsolutePath.StartsWith("/v1.0/", StringComparison.Ordinal)
-            ? Graph(request)
+        var (status, body) = request.Url!.AbsolutePath.StartsWith("/v1.0/", StringComparison.Ordinal) ? Graph(request)
+            : request.Url.AbsolutePath.StartsWith("/calendar/v3/", StringComparison.Ordinal) ? Google(request)
             : (404, Error("NotFound", "No such route."));
         var bytes = Encoding.UTF8.GetBytes(body.ToJsonString());
         context.Response.StatusCode = status;
@@ -95,6 +98,68 @@ public sealed class CalendarServer : IDisposable
                 return (404, Error("NotFound", "No such route."));
         }
     }
+
+    private (int, JsonNode) Google(HttpListenerRequest request)
+    {
+        var google = _data["google"]!;
+        if (request.Headers["Authorization"] != "Bearer " + (string?)google["token"])
+            return (401, GoogleError(401, "Request had invalid authentication credentials."));
+
+        var path = request.Url!.AbsolutePath["/calendar/v3/".Length..].Split('/').Select(Uri.UnescapeDataString).ToArray();
+        var calendars = google["calendars"]!.AsArray();
+        switch (path)
+        {
+            case ["users", "me", "calendarList"]:
+                return (200, GooglePage(request, calendars.Select(c => (JsonNode)new JsonObject
+                {
+                    ["id"] = (string?)c!["id"],
+                    ["summary"] = (string?)c["summary"],
+                    ["backgroundColor"] = (string?)c["backgroundColor"]
+                }).ToList()));
+            case ["calendars", var id, "events"]:
+                var calendar = calendars.FirstOrDefault(c => (string?)c!["id"] == id);
+                if (calendar == null)
+                    return (404, GoogleError(404, "Not Found"));
+                if (!TryParseTime(request.QueryString["timeMin"], out var from) || !TryParseTime(request.QueryString["timeMax"], out var to))
+                    return (400, GoogleError(400, "timeMin and timeMax are required."));
+                return (200, GooglePage(request, calendar["events"]!.AsArray()
+                    .Where(e => Start(e!) < to && End(e!) > from)
+                    .OrderBy(e => Start(e!))
+                    .Select(GoogleEvent)
+                    .ToList()));
+            default:
+                return (404, GoogleError(404, "Not Found"));
+        }
+    }
+
+    private static JsonNode GoogleEvent(JsonNode? e) => new JsonObject
+    {
+        ["id"] = (string?)e!["id"],
+        ["summary"] = (string?)e["summary"],
+        ["location"] = (string?)e["location"],
+        ["description"] = (string?)e["description"],
+        ["start"] = GoogleTime(e, "start"),
+        ["end"] = GoogleTime(e, "end")
+    };
+
+    private static JsonNode GoogleTime(JsonNode e, string name) =>
+        (bool?)e["isAllDay"] == true
+            ? new JsonObject { ["date"] = (string?)e[name] }
+            : new JsonObject { ["dateTime"] = ParseTime((string)e[name]!).ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture) };
+
+    /// <summary>One page of the items (maxResults of them, the server's page size by default) with the token of the next.</summary>
+    private JsonNode GooglePage(HttpListenerRequest request, List<JsonNode> items)
+    {
+        var size = int.TryParse(request.QueryString["maxResults"], out var m) ? m : _pageSize;
+        var skip = int.TryParse(request.QueryString["pageToken"], out var s) ? s : 0;
+        var page = new JsonObject { ["items"] = new JsonArray(items.Skip(skip).Take(size).ToArray()) };
+        if (skip + size < items.Count)
+            page["nextPageToken"] = (skip + size).ToString(CultureInfo.InvariantCulture);
+        return page;
+    }
+
+    private static JsonNode GoogleError(int code, string message) =>
+        new JsonObject { ["error"] = new JsonObject { ["code"] = code, ["message"] = message } };
 
     private static JsonNode GraphEvent(JsonNode? e) => new JsonObject
     {

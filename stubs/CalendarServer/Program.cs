@@ -8,6 +8,7 @@ if (args.Length is < 1 or > 2)
 using var server = new CalendarServer.CalendarServer(args[0], args.Length > 1 ? int.Parse(args[1]) : 5080);
 server.Start();
 Console.WriteLine($"Microsoft Graph: {server.GraphAddress}");
+Console.WriteLine($"Google Calendar: {server.GoogleAddress}");
 Console.WriteLine("Ctrl+C stops the server.");
 var stop = new ManualResetEventSlim();
 Console.CancelKeyPress += (_, e) =>

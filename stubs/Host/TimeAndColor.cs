@@ -5,6 +5,15 @@ namespace Finkit.ManicTime.Shared.DayStartShifting
 {
     using Finkit.ManicTime.Shared.AppSettings;
 
+    public static class DateTimeHelper
+    {
+        /// <summary>The day start shift in force; the host sets it from its settings.</summary>
+        public static TimeSpan DayStartShift { get; set; }
+
+        /// <summary>A calendar time (a date's midnight starts its day) on the shifted clock.</summary>
+        public static DateTime FromUnshiftedDateTime(this DateTime time) => time + DayStartShift;
+    }
+
     /// <summary>How long after midnight the user's day starts.</summary>
     public readonly struct DayStartShift(TimeSpan shift)
     {

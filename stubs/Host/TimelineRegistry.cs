@@ -47,10 +47,18 @@ public class TimelineRegistry : ITimelineTypeRegistry, ISourceTypeRegistry, ITim
             .FirstOrDefault() ?? new T();
 }
 
-/// <summary>The host's string tables aren't here: a key translates to itself.</summary>
+/// <summary>The host's string tables aren't here: a key translates to the English text a part added for it, else to itself.</summary>
 public class Translator : ITranslator
 {
-    public string GetTranslation(string key) => key;
+    private readonly Dictionary<string, string> _english = new();
+
+    public string GetTranslation(string key) => _english.GetValueOrDefault(key, key);
+
+    public void AddTranslation(string culture, string key, string text)
+    {
+        if (culture == "en")
+            _english[key] = text;
+    }
 }
 
 /// <summary>The stand-in keeps timeline passwords as they are given.</summary>

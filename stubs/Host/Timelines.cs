@@ -10,6 +10,8 @@ namespace Finkit.ManicTime.Plugins
     public interface ITranslator
     {
         string GetTranslation(string key);
+
+        void AddTranslation(string culture, string key, string text);
     }
 }
 
@@ -29,6 +31,11 @@ namespace Finkit.ManicTime.Plugins.Timelines
         public string PluginSpec { get; }
         public string TypeName { get; }
         public bool AllowMultipleInstances { get; private set; }
+
+        /// <summary>Timelines that the user can start from, each with the activities it makes.</summary>
+        public List<(Timeline Template, Func<Activity> CreateActivity)> Templates { get; } = [];
+
+        public void AddTimelineTemplate(Timeline template, Func<Activity> createActivity) => Templates.Add((template, createActivity));
 
         public TimelineType WithAllowMultipleInstances(bool allow)
         {
@@ -68,6 +75,9 @@ namespace Finkit.ManicTime.Plugins.Timelines
             !Properties.TryGetValue(name, out var value) ? default
             : value is JsonElement json ? json.Deserialize<T>()
             : (T)value;
+
+        public T GetPropertyValueOrDefault<T>(string name, T defaultValue) =>
+            Properties.ContainsKey(name) ? GetPropertyValueOrDefault<T>(name)! : defaultValue;
 
         public string GetDefaultDisplayName() => _getDefaultDisplayName(this);
     }

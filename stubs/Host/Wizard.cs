@@ -5,6 +5,23 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using Finkit.ManicTime.Plugins.Timelines;
 
+/// <summary>Keys of the host's own translations.</summary>
+public static class Localization
+{
+    public static class Strings
+    {
+        public static class Base
+        {
+            public const string NewTimeline = "NewTimeline";
+        }
+
+        public static class AddNetTimeline
+        {
+            public const string NetScheduleShort = "AddNetTimeline_NetScheduleShort";
+        }
+    }
+}
+
 namespace Finkit.ManicTime.Client.Views
 {
     public enum MessageButtons
@@ -33,12 +50,21 @@ namespace Finkit.ManicTime.Common
     public static class WebTopics
     {
         public const string HelpAddExchangeTimeline = "help/timelines/exchange";
+        public const string HelpAddGoogleTimeline = "help/timelines/google";
         public const string AuthenticationIssues = "help/timelines/authentication";
     }
 
     public static class ThreadHelper
     {
         public static void QueueUserWorkItem(Action action) => ThreadPool.QueueUserWorkItem(_ => action());
+    }
+}
+
+namespace Finkit.ManicTime.Shared.Services
+{
+    public static class DefaultSettings
+    {
+        public const int NetTimelineMinimumReloadIntervalInMinutes = 5;
     }
 }
 

@@ -5,19 +5,17 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Threading;
 using ManicTime.GoogleCalendar;
-using ClientPlugins.Timelines.GoogleCalendar.Properties;
-using Oblatix.ManicTime.Client;
-using Oblatix.ManicTime.Client.Main.Views;
-using Oblatix.ManicTime.Client.Views;
-using Oblatix.ManicTime.Common;
-using Oblatix.ManicTime.Common.Core;
-using Oblatix.ManicTime.Common.Localization;
-using Oblatix.ManicTime.Shared.Extensions;
-using Oblatix.ManicTime.Shared.Helpers;
-using Oblatix.ManicTime.Shared.Services;
+using Finkit.ManicTime.Client;
+using Finkit.ManicTime.Client.Main.Views;
+using Finkit.ManicTime.Client.Views;
+using Finkit.ManicTime.Common;
+using Finkit.ManicTime.Common.Core;
+using Finkit.ManicTime.Common.Localization;
+using Finkit.ManicTime.Shared.Helpers;
+using Finkit.ManicTime.Shared.Services;
 using Google;
 using Google.Apis.Auth.OAuth2;
-using Oblatix.ManicTime.Plugins.Timelines;
+using Finkit.ManicTime.Plugins.Timelines;
 
 namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 {
