@@ -66,7 +66,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                     var outlookType = Type.GetTypeFromProgID("Outlook.Application");
                     outlook = Activator.CreateInstance(outlookType);
                 }
-                var session = InvokeComMember(outlook, StringResources.GetString(16737), BindingFlags.GetProperty);
+                var session = InvokeComMember(outlook, Strings.GetString(16737), BindingFlags.GetProperty);
                 var calendarActivities = new List<Activity>();
                 var outlookGroups = new OutlookGroups();
                 // The MAPI namespace supplies the categories and the default calendar folder.
@@ -92,7 +92,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                 }
                 catch (COMException) {}
 
-                var dateFormat = StringResources.GetString(16771);
+                var dateFormat = Strings.GetString(16771);
                 // Keeps only appointments that overlap the range, meaning they start before to and
                 // end after from. With from 09:00 and to 17:00, a meeting from 08:00 to 10:00
                 // passes and is later clipped to 09:00–10:00, while one ending exactly at 09:00 is
@@ -119,7 +119,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                     // applied only after both settings are in place.
                     InvokeComMember(calendarItems, "Sort", BindingFlags.InvokeMethod, "[Start]", false);
                     InvokeComMember(calendarItems, "IncludeRecurrences", BindingFlags.SetProperty, true);
-                    var restrictedItems = InvokeComMember(calendarItems, StringResources.GetString(16974), BindingFlags.InvokeMethod, filter);
+                    var restrictedItems = InvokeComMember(calendarItems, Strings.GetString(16974), BindingFlags.InvokeMethod, filter);
 
                     // Created afresh for each calendar, so subject groups are never shared between
                     // calendars. The keys are lower-cased subjects.
@@ -148,11 +148,11 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                         }
                         var subject = event0.GetType().InvokeMember("Subject", System.Reflection.BindingFlags.GetProperty, null,
                             event0, new object[] { }).ToString();
-                        var detailsHeader = InvokeComMember(event0, StringResources.GetString(16958), BindingFlags.GetProperty).ToString();
+                        var detailsHeader = InvokeComMember(event0, Strings.GetString(16958), BindingFlags.GetProperty).ToString();
                         var location = event0.GetType().InvokeMember("Location", System.Reflection.BindingFlags.GetProperty, null,
                             event0, new object[] { }).ToString();
-                        var sourceId = InvokeComMember(event0, StringResources.GetString(16948), BindingFlags.GetProperty).ToString();
-                        var detailsText = InvokeComMember(event0, StringResources.GetString(16933), BindingFlags.GetProperty).ToString();
+                        var sourceId = InvokeComMember(event0, Strings.GetString(16948), BindingFlags.GetProperty).ToString();
+                        var detailsText = InvokeComMember(event0, Strings.GetString(16933), BindingFlags.GetProperty).ToString();
 
                         var calendarActivity = getNewActivity();
                         calendarActivity.SourceId = sourceId;
@@ -185,7 +185,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                             calendarActivity.Group = concurrentActivites[activity.ToLower()];
                         }
 
-                        var detailsPrefix = StringResources.GetString(17107);
+                        var detailsPrefix = Strings.GetString(17107);
                         // When both exist, the prefix and header are followed by a newline and the
                         // text. A header alone keeps the prefix, text alone is used bare, and
                         // neither gives an empty string.
@@ -251,8 +251,8 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                 if (outlookType == null) throw new InvalidOperationException("Outlook application is not installed.");
 
                 outlook = Activator.CreateInstance(outlookType);
-                var ns = InvokeComMember(outlook, StringResources.GetString(17444), BindingFlags.GetProperty);
-                var rootFolders = InvokeComMember(ns, StringResources.GetString(17452), BindingFlags.GetProperty);
+                var ns = InvokeComMember(outlook, Strings.GetString(17444), BindingFlags.GetProperty);
+                var rootFolders = InvokeComMember(ns, Strings.GetString(17452), BindingFlags.GetProperty);
                 allCalendarFolders = new List<OutlookCalendarFolder>();
                 // The recursion starts at depth 0 with an empty path, so top-level folder names
                 // appear without a prefix.

@@ -8,6 +8,7 @@ public class OutlookCalendarPluginServiceConfigurator : IServiceConfigurator
   public void ConfigureServices(IServiceCollection services) {
     services
       .AddSingleton<OutlookCalendarDayViewLoader>()
-      .AddSingleton<OutlookCalendarActivityFetcher>();
+      .AddSingleton<OutlookCalendarActivityFetcher>()
+      .AddTransient<Wizard.AddOutlookCalendarSourceTimelineViewModel>();
   }
 }

@@ -14,12 +14,21 @@ namespace Finkit.ManicTime.Shared.DayStartShifting
         public static DateTime FromUnshiftedDateTime(this DateTime time) => time + DayStartShift;
     }
 
+    public static class WindowsDayStartShiftHelper
+    {
+        public static DateTime AsStartDateTime(int dayNumber, TimeSpan dayStartShift) => dayNumber.AsStartDateTime(dayStartShift);
+
+        public static DateTime AsEndDateTime(int dayNumber, TimeSpan dayStartShift) => dayNumber.AsEndDateTime(dayStartShift);
+    }
+
     /// <summary>How long after midnight the user's day starts.</summary>
     public readonly struct DayStartShift(TimeSpan shift)
     {
         private readonly TimeSpan _shift = shift;
 
-        public static explicit operator TimeSpan(DayStartShift dayStartShift) => dayStartShift._shift;
+        public static implicit operator TimeSpan(DayStartShift dayStartShift) => dayStartShift._shift;
+
+        public static implicit operator DayStartShift(TimeSpan shift) => new(shift);
     }
 
     public static class DayStartShiftExtensions
@@ -67,6 +76,8 @@ namespace Finkit.ManicTime.Shared.TimeProviders
         public static DateTime GetUtcDateTimeNow(this TimeProvider timeProvider, DateTimeKind kind) =>
             DateTime.SpecifyKind(timeProvider.GetUtcNow().UtcDateTime, kind);
 
+        public static DateTime GetLocalDateTimeToday(this TimeProvider timeProvider) => timeProvider.GetLocalNow().DateTime.Date;
+
         /// <summary>A time as the local clock reads it.</summary>
         public static DateTime ToClockLocalTime(this DateTime time) => time.ToLocalTime();
     }
@@ -87,6 +98,16 @@ namespace Finkit.ManicTime.Shared.Helpers
         {
             foreach (var item in items)
                 action(item);
+        }
+    }
+
+    public static class RandomColorGenerator
+    {
+        /// <summary>A colour picked at random but always the same for the same text.</summary>
+        public static int GetRandomColor(string text)
+        {
+            var seed = text.Aggregate(17, (hash, c) => unchecked(hash * 31 + c));
+            return new Random(seed).Next(0x1000000);
         }
     }
 

@@ -51,6 +51,7 @@ namespace Finkit.ManicTime.Common
     {
         public const string HelpAddExchangeTimeline = "help/timelines/exchange";
         public const string HelpAddGoogleTimeline = "help/timelines/google";
+        public const string HelpAddOutlookTimeline = "help/timelines/outlook";
         public const string AuthenticationIssues = "help/timelines/authentication";
     }
 

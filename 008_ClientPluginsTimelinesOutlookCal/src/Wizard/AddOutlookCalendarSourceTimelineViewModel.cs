@@ -186,8 +186,8 @@ public class AddOutlookCalendarSourceTimelineViewModel : WizardModel<TimelineEdi
 
       OutlookCalendarTimeline timeline;
       if (State.EditedTimeline == null) {
-        timeline = (OutlookCalendarTimeline)timelineFactory.Create("OutlookCalendar", "OutlookCalendar");
-        timeline.SourceTypeName = "OutlookCalendar";
+        timeline = (OutlookCalendarTimeline)timelineFactory.Create(OutlookCalendarPlugin.TimelineTypeName, OutlookCalendarPlugin.TimelineTypeName);
+        timeline.SourceTypeName = OutlookCalendarPlugin.SourceTypeName;
       } else {
         timeline = (OutlookCalendarTimeline)State.EditedTimeline;
       }
