@@ -242,16 +242,12 @@ namespace Finkit.ManicTime.Client.Views
 
 namespace Finkit.ManicTime.Client.Timelines.Messaging
 {
-    /// <summary>Saves timelines; the stand-in keeps them in memory.</summary>
+    /// <summary>Saves timelines; the stand-in has no store, so saving only stamps the timeline.</summary>
     public class TimelinesMessageClient
     {
-        public List<Timeline> Saved { get; } = [];
-
         public Task<Timeline> SaveTimeline(Timeline timeline, CancellationToken cancellationToken)
         {
             timeline.Timestamp = DateTime.UtcNow.Ticks;
-            lock (Saved)
-                Saved.Add(timeline);
             return Task.FromResult(timeline);
         }
     }
