@@ -7,6 +7,7 @@ using Finkit.ManicTime.Shared.AppSettings;
 using Finkit.ManicTime.Shared.DayStartShifting;
 using Finkit.ManicTime.Shared.ManicTimeGrammar;
 using Finkit.ManicTime.Shared.Time;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace Example;
 
@@ -45,7 +46,7 @@ public static class TimelineCommands
     /// <summary>What the day view loader registered for the timeline's source type gives for the day, or its error.</summary>
     public static (Activity[] Activities, Exception? Error) Day(PluginHost host, Timeline timeline, DateTime date)
     {
-        var shift = ((GlobalAppSettings)host.Services.GetService(typeof(GlobalAppSettings))!).GetSnapshot().GetDayStartShift();
+        var shift = host.Services.GetRequiredService<GlobalAppSettings>().GetSnapshot().GetDayStartShift();
         var from = date.Date + (TimeSpan)shift;
         var loader = host.Timelines.DayViewLoaders[timeline.SourceTypeName!];
         var done = new TaskCompletionSource<(Activity[], Exception?)>();

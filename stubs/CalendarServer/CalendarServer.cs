@@ -89,9 +89,7 @@ public sealed class CalendarServer : IDisposable
                     return (404, Error("ErrorItemNotFound", "The specified object was not found in the store."));
                 if (!TryParseTime(request.QueryString["startDateTime"], out var from) || !TryParseTime(request.QueryString["endDateTime"], out var to))
                     return (400, Error("ErrorInvalidParameter", "startDateTime and endDateTime are required."));
-                return (200, Page(request, calendar["events"]!.AsArray()
-                    .Where(e => Start(e!) < to && End(e!) > from)
-                    .OrderBy(e => Start(e!))
+                return (200, Page(request, EventsBetween(calendar, from, to)
                     .Select(GraphEvent)
                     .ToList()));
             default:
@@ -122,9 +120,7 @@ public sealed class CalendarServer : IDisposable
                     return (404, GoogleError(404, "Not Found"));
                 if (!TryParseTime(request.QueryString["timeMin"], out var from) || !TryParseTime(request.QueryString["timeMax"], out var to))
                     return (400, GoogleError(400, "timeMin and timeMax are required."));
-                return (200, GooglePage(request, calendar["events"]!.AsArray()
-                    .Where(e => Start(e!) < to && End(e!) > from)
-                    .OrderBy(e => Start(e!))
+                return (200, GooglePage(request, EventsBetween(calendar, from, to)
                     .Select(GoogleEvent)
                     .ToList()));
             default:
@@ -174,6 +170,10 @@ public sealed class CalendarServer : IDisposable
 
     private static JsonNode GraphTime(DateTime utc) =>
         new JsonObject { ["dateTime"] = utc.ToString("yyyy-MM-ddTHH:mm:ss.fffffff", CultureInfo.InvariantCulture), ["timeZone"] = "UTC" };
+
+    /// <summary>The calendar's events that overlap the range, earliest first.</summary>
+    private static IEnumerable<JsonNode> EventsBetween(JsonNode calendar, DateTime from, DateTime to) =>
+        calendar["events"]!.AsArray().Select(e => e!).Where(e => Start(e) < to && End(e) > from).OrderBy(Start);
 
     /// <summary>An event's start in UTC; an all-day event's date counts from midnight.</summary>
     private static DateTime Start(JsonNode e) => ParseTime((string)e["start"]!);
