@@ -37,7 +37,7 @@ public static partial class JumpListReader
     private const int DestListHeaderSize = 32;
     private const int LastUsedOffset = 100;
     private const uint STGM_SHARE_EXCLUSIVE = 0x00000010;
-    private const int STGTY_STREAM = 1;
+    private const int STGTY_STREAM = 2;
     private const int STG_E_FILENOTFOUND = unchecked((int)0x80030002);
 
     private static readonly long MaxFileTime = DateTime.MaxValue.ToFileTimeUtc();

@@ -133,6 +133,20 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
             }
         }
 
+        public string StatusText
+        {
+            get
+            {
+                if (!ConnectionStatusVisible) return null;
+                return ConnectionSuccessful ? "Connected" : Error?.Message;
+            }
+        }
+
+        public bool AuthorizeButtonVisible
+        {
+            get { return State.EditedTimeline == null && userCredential == null; }
+        }
+
         #endregion
 
         #region Constructor and initialization
