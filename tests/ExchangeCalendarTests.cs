@@ -62,9 +62,11 @@ public class ExchangeCalendarTests
     }
 
     [Fact]
-    public void WrongTokenGivesNoActivitiesAndTokenValidForMinutesMoreNeedsNoSignIn()
+    public void WrongTokenGivesTheServicesErrorAndTokenValidForMinutesMoreNeedsNoSignIn()
     {
-        Assert.Empty(TimelineCommands.Day(TestHost.Host, Timeline(t => t.Properties["AccessToken"] = "wrong"), Day).Activities);
+        var (activities, error) = TimelineCommands.Day(TestHost.Host, Timeline(t => t.Properties["AccessToken"] = "wrong"), Day);
+        Assert.Empty(activities);
+        Assert.Contains("401", error?.Message);
 
         var validUntil = DateTimeOffset.UtcNow.AddMinutes(11).ToString("o");
         Assert.Equal(4, TimelineCommands.Day(TestHost.Host, Timeline(t => t.Properties["ValidUntilUtc"] = validUntil), Day).Activities.Length);

@@ -46,6 +46,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             {
                 Dictionary<Timeline, DayViewLoadResult> result =
                     timelinesWithTimestamps.Keys.ToDictionary(a => a, a => (DayViewLoadResult)null);
+                Exception error = null;
 
                 foreach (Timeline timeline in result.Keys.ToList())
                 {
@@ -69,6 +70,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                     catch (Exception e)
                     {
                         Console.WriteLine(e);
+                        error = e;
                     }
                     finally
                     {
@@ -79,7 +81,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                     }
                 }
 
-                onLoadComplete(result, null);
+                onLoadComplete(result, error);
             });
         }
     }

@@ -72,6 +72,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                     .Build();
 
                 application.UserTokenCache.SetBeforeAccess(this.HandleBeforeTokenCacheAccess);
+                application.UserTokenCache.SetAfterAccess(this.HandleAfterTokenCacheAccess);
 
                 var accounts = await application.GetAccountsAsync().ConfigureAwait(false);
 
@@ -80,7 +81,6 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                     .ExecuteAsync();
 
                 // Authentication succeded. Expose authentication result to the rest of the application and save cached token if it changed.
-                application.UserTokenCache.SetAfterAccess(this.HandleAfterTokenCacheAccess);
                 this.credentials.SetGlobalCredentials(authenticationResult, this.tokenCache, tokenCacheFormat);
             }
             catch (Exception exception)
@@ -93,6 +93,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                 else
                 {
                     ApplicationLog.WriteError(exception);
+                    throw;
                 }
             }
         }
