@@ -69,14 +69,14 @@ public class BraveTests
     [Fact]
     public void ProfilePickerIsInactiveAndBrowserWindowsActive()
     {
-        const string button = "<Pane><Pane><Pane><Pane><Button Name=\"J - Brave\" DefaultAction=\"{0}\" /></Pane></Pane></Pane></Pane>";
+        const string button = "<Pane><Pane><Pane><Pane><Button Name=\"Jane\" DefaultAction=\"{0}\" /></Pane></Pane></Pane></Pane>";
         TestHost.LoadDesktop(
             Window(1, 65, "", "Brave", "Who is using Brave - profiles") +
             Window(2, 65, string.Format(OldBar, "https://a.example/")) +
             Window(3, 80, "", "Brave", "Who is using Brave - profiles") +
             Window(4, 80, string.Format(NewBar, "https://a.example/")) +
-            Window(5, 80, string.Format(button, "Press"), "Brave", "Brave J - Brave") +
-            Window(6, 80, string.Format(button, ""), "Brave", "Brave J - Brave"));
+            Window(5, 80, string.Format(button, "Press"), "Brave", "Brave Jane - Brave") +
+            Window(6, 80, string.Format(button, ""), "Brave", "Brave Jane - Brave"));
 
         Assert.Equal(ApplicationStatus.Inactive, TestHost.Status("brave", 65, 1, 1));
         Assert.Equal(ApplicationStatus.Active, TestHost.Status("brave", 65, 2, 2));

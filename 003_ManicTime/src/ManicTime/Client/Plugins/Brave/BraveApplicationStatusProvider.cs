@@ -68,11 +68,11 @@ public class BraveApplicationStatusProvider : IApplicationStatusProvider
           {
             return windowTitle.EndsWith( "profiles", StringComparison.OrdinalIgnoreCase );
           }
-        var userMatch = Regex.Match(windowTitle.Substring( processName.Length ).Trim(), @"(.) - Brave");
+        var userMatch = Regex.Match(windowTitle.Substring( processName.Length ).Trim(), @"(.+) - Brave");
 
         if ( userMatch.Success ) 
           {
-            var userName = userMatch.Groups[ 0 ].ToString().Trim().TrimStart('(').TrimEnd(')');
+            var userName = userMatch.Groups[ 1 ].ToString().Trim().TrimStart('(').TrimEnd(')');
             return !_profile.TestRules( windowHandle, userName ) || _profile.GetUserProfile( windowHandle, userName ) == null;
           }
         return false;
