@@ -23,11 +23,12 @@ public class GoogleCalendarImporter(GoogleCalendarService googleCalendarService,
         DateTime from,
         DateTime to)
     {
+        using var snapshot = globalAppSettings.GetSnapshot();
+        var dayStartShift = snapshot.GetDayStartShift();
         return googleCalendarService.GetCalendarEvents(timelineKey, from, to, calendarIds)
             .Result.SelectMany(i =>
             {
                 var displayGroup = createGroup();
-                var dayStartShift = globalAppSettings.GetSnapshot().GetDayStartShift();
                 displayGroup.DisplayName = i.Title;
                 displayGroup.DisplayKey = displayGroup.DisplayName;
                 displayGroup.Color = i.Color;

@@ -198,6 +198,8 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 
         private async void Authorize()
         {
+            error = null;
+            ConnectionStatusVisible = false;
             try
             {
                 cancellationTokenSource = new CancellationTokenSource();
@@ -214,6 +216,8 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
             {
                 userCredential = null;
                 Error = ex;
+                ConnectionStatusVisible = true;
+                return;
             }
             finally
             {
@@ -296,7 +300,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
                 timeline.DisplayName = !string.IsNullOrEmpty(Title) ? Title : Translation.Current[Localization.Strings.AddNetTimeline.NetScheduleShort];
                 timeline.UpdateInterval = TimeSpan.FromMinutes(DefaultSettings.NetTimelineMinimumReloadIntervalInMinutes);
 
-                var checkedCalendars = CalendarList.Where(i => i.IsChecked);
+                var checkedCalendars = (CalendarList ?? new GoogleCalendarListItem[0]).Where(i => i.IsChecked);
                 var checkedConfigurations = checkedCalendars as GoogleCalendarListItem[] ?? checkedCalendars.ToArray();
                 if (!checkedConfigurations.Any())
                 {
