@@ -64,4 +64,16 @@ public class SocketTests
         Assert.Null(TestHost.Document("notepad", "title", processId: 9104));
         Assert.Null(TestHost.Status("notepad", processId: 9104));
     }
+
+    [Fact]
+    public async Task AnOpenConnectionOutlivesTheServersMinuteTimer()
+    {
+        using var socket = await Send("""{"ProcessId":9105,"Url":"https://first.example/"}""");
+        _ = socket.ReceiveAsync(new byte[16], CancellationToken.None); // lets the socket answer the server's pings, as a browser's does
+        await Task.Delay(TimeSpan.FromSeconds(61));
+        await socket.SendAsync(Encoding.UTF8.GetBytes("""{"ProcessId":9106,"Url":"https://later.example/"}"""),
+            WebSocketMessageType.Text, true, CancellationToken.None);
+
+        Assert.Equal("https://later.example/", (await WaitForDocument("chrome", 9106))?.DocumentName);
+    }
 }
