@@ -220,6 +220,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                     }
                     // These are released inside the loop, so each folder's COM objects are freed
                     // before the next calendar is opened.
+                    Marshal.ReleaseComObject(restrictedItems);
                     Marshal.ReleaseComObject(calendarItems);
                     Marshal.ReleaseComObject(calendar);
                 }
