@@ -37,7 +37,7 @@ public class CustomTitleTests
         File.AppendAllText(LocalRulesFile, string.Join("\n",
             "# notepad\t^(.*)$",
             "notepad\t^(.*) - Notepad$",
-            "winword\t^(.*)\\.docx - Word$\t\t\t^(.*) - Word$\t\tC:\\Docs\\$1\tWord: $1",
+            "winword\t^(.*)\\.docx - Word$\t\t\t^(.*) - Word$\tWord: $1\tC:\\Docs\\$1",
             "mspaint\t^(.*) - Paint$\t\t\t   \t\t\t",
             "acrord32\t^(.*) - (.*) - Reader$\t\t\t^.* - (.*) - Reader$",
             ""));
