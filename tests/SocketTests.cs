@@ -5,6 +5,7 @@ using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
 
 namespace Tests;
 
+[Collection("Desktop")]
 public class SocketTests
 {
     /// <summary>Sends the messages as a browser extension does, on a connection that stays open.</summary>
@@ -60,9 +61,15 @@ public class SocketTests
         var mail = await WaitForDocument("msedge", 9103);
         Assert.Equal("Inbox", mail?.DocumentGroupName);
         Assert.Equal("Mail", mail?.DocumentType);
+        Assert.Equal("Inbox", TestHost.Document("opera", "title", processId: 9107)?.DocumentName);
 
         Assert.Null(TestHost.Document("notepad", "title", processId: 9104));
         Assert.Null(TestHost.Status("notepad", processId: 9104));
+
+        // The name's entry, which Brave windows map to as well, is left without a document for the Brave tests.
+        await socket.SendAsync(Encoding.UTF8.GetBytes("""{"ProcessName":"Browser"}"""), WebSocketMessageType.Text, true, CancellationToken.None);
+        for (var i = 0; i < 50 && TestHost.Document("msedge", "title", processId: 9103) != null; i++)
+            await Task.Delay(100);
     }
 
     [Fact]
