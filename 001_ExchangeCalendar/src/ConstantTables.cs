@@ -26,7 +26,7 @@ internal class ConstantTables
 
     public static Array LoadArray(byte[] data)
     {
-        using (Stream stream = StreamUnwrapper.oj(new MemoryStream(data)))
+        using (Stream stream = StreamUnwrapper.Unwrap(new MemoryStream(data)))
         {
             return ConstantStore.ReadArray(stream);
         }
@@ -62,7 +62,7 @@ internal class ConstantTables
 
         ConstantStore()
         {
-            Stream stream = StreamUnwrapper.oj(Assembly.GetExecutingAssembly().GetManifestResourceStream(decoder()));
+            Stream stream = StreamUnwrapper.Unwrap(Assembly.GetExecutingAssembly().GetManifestResourceStream(decoder()));
             Load(stream);
         }
 

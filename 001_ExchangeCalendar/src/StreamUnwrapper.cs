@@ -7,7 +7,7 @@ using System.IO;
 /// </summary>
 internal static class StreamUnwrapper
 {
-    public static Stream oj(Stream stream)
+    public static Stream Unwrap(Stream stream)
     {
         throw new NotSupportedException("The hidden string and constant tables can't be read in this build.");
     }

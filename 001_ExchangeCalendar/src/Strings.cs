@@ -36,7 +36,7 @@ internal sealed class Strings
 
         StringResources()
         {
-            Stream stream = StreamUnwrapper.oj(Assembly.GetExecutingAssembly().GetManifestResourceStream(decoder(0)));
+            Stream stream = StreamUnwrapper.Unwrap(Assembly.GetExecutingAssembly().GetManifestResourceStream(decoder(0)));
             long length = stream.Length;
             BinaryReader binaryReader = new BinaryReader(stream);
             entries = new Dictionary<int, string>();

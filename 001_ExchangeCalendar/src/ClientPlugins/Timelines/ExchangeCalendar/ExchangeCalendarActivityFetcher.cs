@@ -23,13 +23,13 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         private readonly GlobalAppSettings _globalAppSettings;
         public ExchangeCalendarActivityFetcher(ITimelineEntityFactory timelineEntityFactory,
             Office365Credentials credentials,
-            Office365CalendarService office365CalenderService, IPE iIpe,
+            Office365CalendarService office365CalenderService, IPE ipe,
             GlobalAppSettings globalAppSettings)
         {
             _timelineEntityFactory = timelineEntityFactory;
             _credentials = credentials;
             _office365CalenderService = office365CalenderService;
-            _ipe = iIpe;
+            _ipe = ipe;
             _globalAppSettings = globalAppSettings;
         }
 

@@ -41,10 +41,10 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 
             if (timeline.AccessToken != null)
             {
-                var calendarsWithItemsTask = office365CalenderService.GetSelectedCalendarsWithItems(from.AddDays(-1), to.AddDays(1), timeline).ToArrayAsync().Result;
+                var calendarsWithItems = office365CalenderService.GetSelectedCalendarsWithItems(from.AddDays(-1), to.AddDays(1), timeline).ToArrayAsync().Result;
                 var timezoneSettings = office365CalenderService.GetTimezoneSetting(timeline).Result;
 
-                return ExtractEvents(getNewActivity, getNewGroup, calendarsWithItemsTask, from, to, dayStartShift, timezoneSettings,
+                return ExtractEvents(getNewActivity, getNewGroup, calendarsWithItems, from, to, dayStartShift, timezoneSettings,
                                      timeline.SelectedCalendars.IsNullOrEmpty());
             }
 

@@ -16,140 +16,140 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard;
 
 public class AddExchangeCalendarSourceTimelineViewModel : WizardModel<TimelineEditorWizardState>
 {
-	private readonly ITimelineFactory g;
-	private readonly Office365Authentication h;
-	private readonly Office365Credentials i;
-	private readonly Office365CalendarService j;
-	private bool k;
-	private DelegateCommand l;
-	private string m;
-	private string n;
-	private bool o;
-	private bool p;
-	private Exception q;
-	private bool r;
-	private string s;
-	private bool t;
-	private Office365CalendarViewModelItem[] u;
-	private CancellationTokenSource v;
+	private readonly ITimelineFactory timelineFactory;
+	private readonly Office365Authentication authentication;
+	private readonly Office365Credentials credentials;
+	private readonly Office365CalendarService calendarService;
+	private bool editingTimeline;
+	private DelegateCommand testConnectionCommand;
+	private string updateInterval;
+	private string title;
+	private bool connectionStatusVisible;
+	private bool isAuthSuccess;
+	private Exception error;
+	private bool noCalendarsSelectedMessageVisible;
+	private string connectionErrorHelpTopic;
+	private bool calendarListVisible;
+	private Office365CalendarViewModelItem[] calendarList;
+	private CancellationTokenSource cancellationTokenSource;
 
 	public DelegateCommand TestConnectionCommand
 	{
-		get { return l; }
-		set { l = value; }
+		get { return testConnectionCommand; }
+		set { testConnectionCommand = value; }
 	}
 
 	public string UpdateInterval
 	{
-		get { return m; }
+		get { return updateInterval; }
 		set
 		{
-			if (m == value) return;
-			m = value;
+			if (updateInterval == value) return;
+			updateInterval = value;
 			OnPropertyChanged(nameof(UpdateInterval));
 		}
 	}
 
 	public string Title
 	{
-		get { return n; }
+		get { return title; }
 		set
 		{
-			if (n == value) return;
-			n = value;
+			if (title == value) return;
+			title = value;
 			OnPropertyChanged(nameof(Title));
 		}
 	}
 
 	public bool ConnectionStatusVisible
 	{
-		get { return o; }
+		get { return connectionStatusVisible; }
 		set
 		{
-			if (o == value) return;
-			o = value;
+			if (connectionStatusVisible == value) return;
+			connectionStatusVisible = value;
 			OnPropertyChanged(nameof(ConnectionStatusVisible));
 		}
 	}
 
 	public bool IsAuthSuccess
 	{
-		get { return p; }
+		get { return isAuthSuccess; }
 		set
 		{
-			if (p == value) return;
-			p = value;
+			if (isAuthSuccess == value) return;
+			isAuthSuccess = value;
 			OnPropertyChanged(nameof(IsAuthSuccess));
 		}
 	}
 
 	public Exception Error
 	{
-		get { return q; }
+		get { return error; }
 		set
 		{
-			if (q == value) return;
-			q = value;
+			if (error == value) return;
+			error = value;
 			OnPropertyChanged(nameof(Error));
 		}
 	}
 
 	public bool NoCalendarsSelectedMessageVisible
 	{
-		get { return r; }
+		get { return noCalendarsSelectedMessageVisible; }
 		set
 		{
-			if (r == value) return;
-			r = value;
+			if (noCalendarsSelectedMessageVisible == value) return;
+			noCalendarsSelectedMessageVisible = value;
 			OnPropertyChanged(nameof(NoCalendarsSelectedMessageVisible));
 		}
 	}
 
 	public string ConnectionErrorHelpTopic
 	{
-		get { return s; }
+		get { return connectionErrorHelpTopic; }
 		set
 		{
-			if (s == value) return;
-			s = value;
+			if (connectionErrorHelpTopic == value) return;
+			connectionErrorHelpTopic = value;
 			OnPropertyChanged(nameof(ConnectionErrorHelpTopic));
 		}
 	}
 
 	public bool CalendarListVisible
 	{
-		get { return t; }
+		get { return calendarListVisible; }
 		set
 		{
-			if (t == value) return;
-			t = value;
+			if (calendarListVisible == value) return;
+			calendarListVisible = value;
 			OnPropertyChanged(nameof(CalendarListVisible));
 		}
 	}
 
 	public Office365CalendarViewModelItem[] CalendarList
 	{
-		get { return u; }
+		get { return calendarList; }
 		set
 		{
-			if (u == value) return;
-			u = value;
+			if (calendarList == value) return;
+			calendarList = value;
 			OnPropertyChanged(nameof(CalendarList));
 		}
 	}
 
 	public AddExchangeCalendarSourceTimelineViewModel(ITimelineFactory timelineFactory, Office365Credentials credentials, Office365Authentication authentication, Office365CalendarService office365CalenderService)
 	{
-		g = timelineFactory;
-		i = credentials;
-		h = authentication;
-		j = office365CalenderService;
+		this.timelineFactory = timelineFactory;
+		this.credentials = credentials;
+		this.authentication = authentication;
+		calendarService = office365CalenderService;
 		Name = Translation.Current["GettingStarted_ConnectToTimeline_Exchange_DisplayName"];
 		Title = Translation.Current["GettingStarted_ConnectToTimeline_Exchange_DisplayName"];
 		UpdateInterval = "60";
 		HelpTopic = WebTopics.HelpAddExchangeTimeline;
 		IsAuthSuccess = false;
-		TestConnectionCommand = new DelegateCommand(MainAuthenticationMenthod)
+		TestConnectionCommand = new DelegateCommand(Authenticate)
 		{
 			CanExecute = true
 		};
@@ -168,15 +168,15 @@ public class AddExchangeCalendarSourceTimelineViewModel : WizardModel<TimelineEd
 			UpdateInterval = base.State.EditedTimeline.UpdateInterval.TotalSeconds.ToString(System.Globalization.CultureInfo.InvariantCulture);
 			if (exchangeCalendarTimeline.AccessToken != null)
 			{
-				i.SetGlobalCredentialsFromTimelineOptions(exchangeCalendarTimeline);
+				credentials.SetGlobalCredentialsFromTimelineOptions(exchangeCalendarTimeline);
 			}
-			k = true;
-			MainAuthenticationMenthod();
+			editingTimeline = true;
+			Authenticate();
 			TestConnectionCommand.CanExecute = false;
 		}
 	}
 
-	private async void MainAuthenticationMenthod()
+	private async void Authenticate()
 	{
 		Error = null;
 		ConnectionStatusVisible = false;
@@ -185,8 +185,8 @@ public class AddExchangeCalendarSourceTimelineViewModel : WizardModel<TimelineEd
 		{
 			base.IsRefreshing = true;
 			base.ShowCancelButton = true;
-			v = new CancellationTokenSource();
-			await h.RefreshTokenSilentlyAsync(!k, v.Token).ConfigureAwait(continueOnCapturedContext: false);
+			cancellationTokenSource = new CancellationTokenSource();
+			await authentication.RefreshTokenSilentlyAsync(!editingTimeline, cancellationTokenSource.Token).ConfigureAwait(continueOnCapturedContext: false);
 			await GetCalendars().ConfigureAwait(continueOnCapturedContext: false);
 			IsAuthSuccess = true;
 		}
@@ -203,7 +203,7 @@ public class AddExchangeCalendarSourceTimelineViewModel : WizardModel<TimelineEd
 		{
 			base.ShowCancelButton = false;
 			base.IsRefreshing = false;
-			v = null;
+			cancellationTokenSource = null;
 		}
 	}
 
@@ -215,7 +215,7 @@ public class AddExchangeCalendarSourceTimelineViewModel : WizardModel<TimelineEd
 	private async Task GetCalendars()
 	{
 		var editedTimeline = (ExchangeCalendarTimeline)base.State.EditedTimeline;
-		CalendarList = await j.GetCalendarViewModelItems();
+		CalendarList = await calendarService.GetCalendarViewModelItems();
 		if (editedTimeline != null)
 		{
 			if (editedTimeline.SelectedCalendars != null)
@@ -248,7 +248,7 @@ public class AddExchangeCalendarSourceTimelineViewModel : WizardModel<TimelineEd
 			ExchangeCalendarTimeline exchangeTimeline;
 			if (base.State.EditedTimeline == null)
 			{
-				exchangeTimeline = (ExchangeCalendarTimeline)g.Create(ExchangeCalendarLoaderPluginConstants.TimelineTypeName, ExchangeCalendarLoaderPluginConstants.TimelineTypeName);
+				exchangeTimeline = (ExchangeCalendarTimeline)timelineFactory.Create(ExchangeCalendarLoaderPluginConstants.TimelineTypeName, ExchangeCalendarLoaderPluginConstants.TimelineTypeName);
 				exchangeTimeline.SourceTypeName = ExchangeCalendarLoaderPluginConstants.SourceTypeName;
 			}
 			else
@@ -260,19 +260,19 @@ public class AddExchangeCalendarSourceTimelineViewModel : WizardModel<TimelineEd
 			exchangeTimeline.Color = GetColor();
 			((ConcurrentDictionary<string, object>)exchangeTimeline.Properties).TryRemove("serializedTokenCacheFormat", out var _);
 			((ConcurrentDictionary<string, object>)exchangeTimeline.Properties).TryRemove("validUntilUtc", out var _);
-			exchangeTimeline.SerializedTokenCacheFormat = i.SerializedTokenCacheFormat;
-			exchangeTimeline.ValidUntilUtc = SharedDateTimeHelper.FormatIso8601(i.ValidUntilUtc);
-			exchangeTimeline.AccessToken = i.AccessToken;
-			if (i.SerializedTokenCache != null)
+			exchangeTimeline.SerializedTokenCacheFormat = credentials.SerializedTokenCacheFormat;
+			exchangeTimeline.ValidUntilUtc = SharedDateTimeHelper.FormatIso8601(credentials.ValidUntilUtc);
+			exchangeTimeline.AccessToken = credentials.AccessToken;
+			if (credentials.SerializedTokenCache != null)
 			{
-				exchangeTimeline.SerializedTokenCache = i.SerializedTokenCache.Select((byte d) => (int)d).ToArray();
+				exchangeTimeline.SerializedTokenCache = credentials.SerializedTokenCache.Select((byte d) => (int)d).ToArray();
 			}
 			exchangeTimeline.SourceAddress = "";
-			Office365CalendarViewModelItem[] array = CalendarList.Where((Office365CalendarViewModelItem d) => d.IsChecked).ToArray();
-			if (array.Any())
+			Office365CalendarViewModelItem[] checkedCalendars = CalendarList.Where((Office365CalendarViewModelItem d) => d.IsChecked).ToArray();
+			if (checkedCalendars.Any())
 			{
 				NoCalendarsSelectedMessageVisible = false;
-				exchangeTimeline.SelectedCalendars = array.Select((Office365CalendarViewModelItem d) => d.Id).ToArray();
+				exchangeTimeline.SelectedCalendars = checkedCalendars.Select((Office365CalendarViewModelItem d) => d.Id).ToArray();
 				if (base.State.EditedTimeline == null)
 				{
 					base.State.AddTimeline(exchangeTimeline);
@@ -307,26 +307,25 @@ public class AddExchangeCalendarSourceTimelineViewModel : WizardModel<TimelineEd
 
 	protected override void OnCancel()
 	{
-		if (v != null)
+		if (cancellationTokenSource != null)
 		{
-			v.Cancel();
-			v.Dispose();
+			cancellationTokenSource.Cancel();
+			cancellationTokenSource.Dispose();
 			base.OnCloseRequested(MessageButtons.Cancel);
 		}
 	}
 
 	private bool ChangeConnectButtonVisibility()
 	{
-		var flag = (TestConnectionCommand.CanExecute = true);
-		return flag;
+		return TestConnectionCommand.CanExecute = true;
 	}
 
 	private bool BackgroundValidationTask()
 	{
-		return Application.Current.Dispatcher.Invoke(MainValidationMethod);
+		return Application.Current.Dispatcher.Invoke(Validate);
 	}
 
-	private bool MainValidationMethod()
+	private bool Validate()
 	{
 		if (string.IsNullOrEmpty(UpdateInterval) || !int.TryParse(UpdateInterval, out _))
 		{
