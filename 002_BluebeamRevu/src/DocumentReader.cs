@@ -22,12 +22,12 @@ internal static class DocumentReader
         BinaryReader reader
     )
     {
-        var s1 = reader.ReadString();
-        var s2 = reader.ReadString();
-        var date = new DateTime(reader.ReadInt64());
-        var i = reader.ReadInt32();
-        var s3 = reader.ReadString();
-        var s4 = reader.ReadString().Trim();
-        return new CachedDocument(s1, s2, date, i, s3, s4);
+        var folderPath = reader.ReadString();
+        var fileName = reader.ReadString();
+        var lastWriteUtc = new DateTime(reader.ReadInt64());
+        var version = reader.ReadInt32();
+        var label = reader.ReadString();
+        var tag = reader.ReadString().Trim();
+        return new CachedDocument(folderPath, fileName, lastWriteUtc, version, label, tag);
     }
 }
