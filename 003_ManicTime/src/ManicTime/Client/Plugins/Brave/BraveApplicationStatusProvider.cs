@@ -63,12 +63,12 @@ public class BraveApplicationStatusProvider : IApplicationStatusProvider
 
     private bool IsProfileWindowRegistered( nint windowHandle, string windowTitle )
       {
-        var processName = GetCefWindowTitle( windowHandle );
-        if ( !windowTitle.StartsWith( processName, StringComparison.OrdinalIgnoreCase ) ) 
+        var cefWindowTitle = GetCefWindowTitle( windowHandle );
+        if ( !windowTitle.StartsWith( cefWindowTitle, StringComparison.OrdinalIgnoreCase ) ) 
           {
             return windowTitle.EndsWith( "profiles", StringComparison.OrdinalIgnoreCase );
           }
-        var userMatch = Regex.Match(windowTitle.Substring( processName.Length ).Trim(), @"(.+) - Brave");
+        var userMatch = Regex.Match(windowTitle.Substring( cefWindowTitle.Length ).Trim(), @"(.+) - Brave");
 
         if ( userMatch.Success ) 
           {
