@@ -54,27 +54,23 @@ public class NewOutlookRetreiver : DocumentRetreiverBase
             if (string.IsNullOrEmpty(automationId))
                 continue;
 
-            if (automationId.StartsWith("MSG_", StringComparison.Ordinal))
+            if (automationId.StartsWith(RootPrefix, StringComparison.Ordinal))
             {
                 if (automationId.EndsWith(SubjectSuffix, StringComparison.Ordinal))
                 {
-                    item = current.Cached;
                     if (item.ControlType == ControlType.Edit)
                         return SubjectDoc(current);
 
                     if (subject == null)
                     {
-                        item = current.Cached;
                         subject = item.Name;
-                        var subjectId = automationId;
-                        rootId = subjectId.Substring(RootPrefix.Length,
-                            subjectId.Length - SubjectSuffix.Length - RootPrefix.Length);
+                        rootId = automationId.Substring(RootPrefix.Length,
+                            automationId.Length - SubjectSuffix.Length - RootPrefix.Length);
                     }
                 }
                 else if (automationId.EndsWith(FromSuffix, StringComparison.Ordinal))
                 {
-                    var id = automationId;
-                    var fromRootId = id.Substring(RootPrefix.Length, id.Length - FromSuffix.Length - RootPrefix.Length);
+                    var fromRootId = automationId.Substring(RootPrefix.Length, automationId.Length - FromSuffix.Length - RootPrefix.Length);
                     emails.TryAdd(fromRootId, ExtractEmail(current.Cached.Name));
                 }
             }
