@@ -8,11 +8,11 @@ public class SocketStatusProvider : IApplicationStatusProvider
 {
     public ApplicationStatus? GetApplicationStatus(ActiveProcess process, nint windowHandle)
     {
-	    bool? done = DocumentSocketServer.IsPrivate(process.ProcessName, process.ProcessId);
+	    bool? isPrivate = DocumentSocketServer.IsPrivate(process.ProcessName, process.ProcessId);
 
-	    if (done.HasValue)
+	    if (isPrivate.HasValue)
 	    {
-		    return (done.Value ? ApplicationStatus.Geolocation : ApplicationStatus.Document);
+		    return (isPrivate.Value ? ApplicationStatus.Geolocation : ApplicationStatus.Document);
 	    }
 
 	    return null;
