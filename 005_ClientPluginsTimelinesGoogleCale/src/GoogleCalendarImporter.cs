@@ -26,30 +26,30 @@ public class GoogleCalendarImporter(GoogleCalendarService googleCalendarService,
         using var snapshot = globalAppSettings.GetSnapshot();
         var dayStartShift = snapshot.GetDayStartShift();
         return googleCalendarService.GetCalendarEvents(timelineKey, from, to, calendarIds)
-            .Result.SelectMany(i =>
+            .Result.SelectMany(calendar =>
             {
                 var displayGroup = createGroup();
-                displayGroup.DisplayName = i.Title;
+                displayGroup.DisplayName = calendar.Title;
                 displayGroup.DisplayKey = displayGroup.DisplayName;
-                displayGroup.Color = i.Color;
-                displayGroup.SourceId = i.Id;
+                displayGroup.Color = calendar.Color;
+                displayGroup.SourceId = calendar.Id;
 
-                return i.CalendarEvents
-                    .Where(j => !j.IsAllDay
-                                || (j.StartTime.DateTime.FromUnshiftedDateTime() <= from.AsStartDate(dayStartShift)
-                                    && j.EndTime.DateTime.FromUnshiftedDateTime() >= to.AsStartDate(dayStartShift)))
-                    .Select(j =>
+                return calendar.CalendarEvents
+                    .Where(calendarEvent => !calendarEvent.IsAllDay
+                                            || (calendarEvent.StartTime.DateTime.FromUnshiftedDateTime() <= from.AsStartDate(dayStartShift)
+                                                && calendarEvent.EndTime.DateTime.FromUnshiftedDateTime() >= to.AsStartDate(dayStartShift)))
+                    .Select(calendarEvent =>
                     {
                         var item = createActivity();
-                        item.SourceId = displayGroup.SourceId + ";" + j.Id;
-                        item.DisplayName = j.Summary + (!string.IsNullOrEmpty(j.Location) ? " - " + j.Location + "" : "");
-                        var details = j.Description;
+                        item.SourceId = displayGroup.SourceId + ";" + calendarEvent.Id;
+                        item.DisplayName = calendarEvent.Summary + (!string.IsNullOrEmpty(calendarEvent.Location) ? " - " + calendarEvent.Location : "");
+                        var details = calendarEvent.Description;
                         item.DetailsDescription = item.DisplayName.GetPluginDetailsDescription(details);
                         item.TooltipDescription = item.DisplayName.GetPluginTooltipDescription(details);
-                        if (!j.IsAllDay)
+                        if (!calendarEvent.IsAllDay)
                         {
-                            item.StartTime = from > j.StartTime.DateTime ? from : j.StartTime.DateTime;
-                            item.EndTime = to < j.EndTime.DateTime ? to : j.EndTime.DateTime;
+                            item.StartTime = from > calendarEvent.StartTime.DateTime ? from : calendarEvent.StartTime.DateTime;
+                            item.EndTime = to < calendarEvent.EndTime.DateTime ? to : calendarEvent.EndTime.DateTime;
                         }
                         else
                         {

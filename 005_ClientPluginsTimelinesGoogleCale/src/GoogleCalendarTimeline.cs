@@ -1,7 +1,5 @@
 using Finkit.ManicTime.Plugins.Timelines;
 using System;
-using System.Collections.Concurrent;
-using System.Security.Cryptography.X509Certificates;
 
 namespace ClientPlugins.Timelines.GoogleCalendar
 {

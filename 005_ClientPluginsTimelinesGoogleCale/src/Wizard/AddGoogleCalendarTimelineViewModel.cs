@@ -344,7 +344,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 
         #endregion
 
-        #region Dialog evitent
+        #region Dialog events
 
         protected override void OnCancel()
         {
