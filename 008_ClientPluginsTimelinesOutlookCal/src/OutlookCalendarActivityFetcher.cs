@@ -25,10 +25,10 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 		public IEnumerable<Activity> Enumerate(Timeline timeline, int startDate, int endDate, string query, DefaultNodeBehavior defaultNodeBehavior)
 		{
 			DayStartShift dayStartShift = this.globalAppSettings.GetSnapshot().GetDayStartShift();
-			for (int dateTimeIndex = endDate; dateTimeIndex >= startDate; dateTimeIndex--)
+			for (int day = endDate; day >= startDate; day--)
 			{
 				OutlookCalendarTimeline outlookCalendarTimeline = (OutlookCalendarTimeline)timeline;
-				foreach (Activity activity in from a in OutlookCalendarImporter.GetEvents(outlookCalendarTimeline.OutlookCalendars, outlookCalendarTimeline.UseCategories, () => this.timelineEntityFactory.Create<Group>(outlookCalendarTimeline), () => this.timelineEntityFactory.Create<Activity>(outlookCalendarTimeline), WindowsDayStartShiftHelper.AsStartDateTime(dateTimeIndex, (TimeSpan)dayStartShift), WindowsDayStartShiftHelper.AsEndDateTime(dateTimeIndex, (TimeSpan)dayStartShift), (TimeSpan)dayStartShift)
+				foreach (Activity activity in from a in OutlookCalendarImporter.GetEvents(outlookCalendarTimeline.OutlookCalendars, outlookCalendarTimeline.UseCategories, () => this.timelineEntityFactory.Create<Group>(outlookCalendarTimeline), () => this.timelineEntityFactory.Create<Activity>(outlookCalendarTimeline), WindowsDayStartShiftHelper.AsStartDateTime(day, (TimeSpan)dayStartShift), WindowsDayStartShiftHelper.AsEndDateTime(day, (TimeSpan)dayStartShift), (TimeSpan)dayStartShift)
 					orderby a.EndTime descending
 					select a)
 				{

@@ -29,24 +29,24 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 			{
 				try
 				{
-					foreach (Timeline timeline2 in timelinesWithTimestamps.Keys)
+					foreach (Timeline timeline in timelinesWithTimestamps.Keys)
 					{
 						try
 						{
-							OutlookCalendarTimeline outlookCalendarTimeline = (OutlookCalendarTimeline)timeline2;
-							onLoadComplete(new[] { timeline2 }.ToDictionary((Timeline a) => a, (Timeline a) => new DayViewLoadResult(OutlookCalendarImporter.GetEvents(outlookCalendarTimeline.OutlookCalendars, outlookCalendarTimeline.UseCategories, () => this.timelineEntityFactory.Create<Group>(outlookCalendarTimeline), () => this.timelineEntityFactory.Create<Activity>(outlookCalendarTimeline), fromLocalTime, toLocalTime, (TimeSpan)this.globalAppSettings.GetSnapshot().GetDayStartShift()), new Folder[0], null)), null);
+							OutlookCalendarTimeline outlookCalendarTimeline = (OutlookCalendarTimeline)timeline;
+							onLoadComplete(new[] { timeline }.ToDictionary((Timeline a) => a, (Timeline a) => new DayViewLoadResult(OutlookCalendarImporter.GetEvents(outlookCalendarTimeline.OutlookCalendars, outlookCalendarTimeline.UseCategories, () => this.timelineEntityFactory.Create<Group>(outlookCalendarTimeline), () => this.timelineEntityFactory.Create<Activity>(outlookCalendarTimeline), fromLocalTime, toLocalTime, (TimeSpan)this.globalAppSettings.GetSnapshot().GetDayStartShift()), new Folder[0], null)), null);
 						}
 						catch (Exception exception)
 						{
 							ApplicationLog.WriteError(exception);
-							onLoadComplete(new[] { timeline2 }.ToDictionary((Timeline a) => a, (Timeline a) => (DayViewLoadResult)null), exception);
+							onLoadComplete(new[] { timeline }.ToDictionary((Timeline a) => a, (Timeline a) => (DayViewLoadResult)null), exception);
 						}
 					}
 				}
-				catch (Exception exception2)
+				catch (Exception exception)
 				{
-					ApplicationLog.WriteError(exception2);
-					onLoadComplete(timelinesWithTimestamps.Keys.ToDictionary((Timeline a) => a, (Timeline a) => (DayViewLoadResult)null), exception2);
+					ApplicationLog.WriteError(exception);
+					onLoadComplete(timelinesWithTimestamps.Keys.ToDictionary((Timeline a) => a, (Timeline a) => (DayViewLoadResult)null), exception);
 				}
 			});
 		}

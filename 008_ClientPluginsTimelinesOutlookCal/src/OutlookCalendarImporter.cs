@@ -123,17 +123,17 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 
                     // Created afresh for each calendar, so subject groups are never shared between
                     // calendars. The keys are lower-cased subjects.
-                    var concurrentActivites = new Dictionary<string, Group>();
-                    object event0 = InvokeComMember(restrictedItems, "GetFirst", BindingFlags.InvokeMethod, null);
+                    var subjectGroups = new Dictionary<string, Group>();
+                    object appointment = InvokeComMember(restrictedItems, "GetFirst", BindingFlags.InvokeMethod, null);
 
                     // Walks the items with GetFirst and GetNext until Outlook returns null. Each
                     // item is released before the next one is fetched, so COM references do not
                     // pile up.
-                    while (event0 != null)
+                    while (appointment != null)
                     {
-                        var startTime = (DateTime)event0.GetType().InvokeMember("Start", System.Reflection.BindingFlags.GetProperty, null, event0, new object[] { });
-                        var endTime = (DateTime)event0.GetType().InvokeMember("End", System.Reflection.BindingFlags.GetProperty, null, event0, new object[] { });
-                        var allDayEvent = (bool)event0.GetType().InvokeMember("AllDayEvent", System.Reflection.BindingFlags.GetProperty, null, event0, new object[] { });
+                        var startTime = (DateTime)appointment.GetType().InvokeMember("Start", System.Reflection.BindingFlags.GetProperty, null, appointment, new object[] { });
+                        var endTime = (DateTime)appointment.GetType().InvokeMember("End", System.Reflection.BindingFlags.GetProperty, null, appointment, new object[] { });
+                        var allDayEvent = (bool)appointment.GetType().InvokeMember("AllDayEvent", System.Reflection.BindingFlags.GetProperty, null, appointment, new object[] { });
                         // An all-day event is kept only when its start, passed through
                         // FromUnshiftedDateTime, is no later than from.AsStartDate(dayStartShift).
                         // A timed event is rechecked against the range and dropped when its length
@@ -142,47 +142,45 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                             ? DateTimeHelper.FromUnshiftedDateTime(startTime) > from.AsStartDate(dayStartShift)
                             : (startTime > to || endTime < from || startTime >= endTime))
                         {
-                            Marshal.ReleaseComObject(event0);
-                            event0 = InvokeComMember(restrictedItems, "GetNext", BindingFlags.InvokeMethod, null);
+                            Marshal.ReleaseComObject(appointment);
+                            appointment = InvokeComMember(restrictedItems, "GetNext", BindingFlags.InvokeMethod, null);
                             continue;
                         }
-                        var subject = event0.GetType().InvokeMember("Subject", System.Reflection.BindingFlags.GetProperty, null,
-                            event0, new object[] { }).ToString();
-                        var detailsHeader = InvokeComMember(event0, Strings.GetString(16958), BindingFlags.GetProperty).ToString();
-                        var location = event0.GetType().InvokeMember("Location", System.Reflection.BindingFlags.GetProperty, null,
-                            event0, new object[] { }).ToString();
-                        var sourceId = InvokeComMember(event0, Strings.GetString(16948), BindingFlags.GetProperty).ToString();
-                        var detailsText = InvokeComMember(event0, Strings.GetString(16933), BindingFlags.GetProperty).ToString();
+                        var subject = appointment.GetType().InvokeMember("Subject", System.Reflection.BindingFlags.GetProperty, null,
+                            appointment, new object[] { }).ToString();
+                        var detailsHeader = InvokeComMember(appointment, Strings.GetString(16958), BindingFlags.GetProperty).ToString();
+                        var location = appointment.GetType().InvokeMember("Location", System.Reflection.BindingFlags.GetProperty, null,
+                            appointment, new object[] { }).ToString();
+                        var sourceId = InvokeComMember(appointment, Strings.GetString(16948), BindingFlags.GetProperty).ToString();
+                        var detailsText = InvokeComMember(appointment, Strings.GetString(16933), BindingFlags.GetProperty).ToString();
 
                         var calendarActivity = getNewActivity();
                         calendarActivity.SourceId = sourceId;
                         // The location is appended in parentheses when present, giving for example
                         // "Review (Room 4)".
                         calendarActivity.DisplayName = subject + (string.IsNullOrEmpty(location) ? string.Empty : " (" + location + ")");
-                        var categories = event0.GetType().InvokeMember("Categories", System.Reflection.BindingFlags.GetProperty, null,
-                            event0, new object[] { }).ToString();
+                        var categories = appointment.GetType().InvokeMember("Categories", System.Reflection.BindingFlags.GetProperty, null,
+                            appointment, new object[] { }).ToString();
                         if (useCategories)
                         {
                             calendarActivity.Group = outlookGroups.GetGroup(categories);
                         }
                         else
                         {
-                            //with concurrency implemented
-                            var activity = subject;
                             // Subjects are matched case-insensitively, so "Standup" and "standup"
                             // share one group, named with whichever casing appears first. The
                             // group's colour comes from RandomColorGenerator given the subject.
-                            if (!concurrentActivites.ContainsKey(activity.ToLower()))
+                            if (!subjectGroups.ContainsKey(subject.ToLower()))
                             {
                                 var group = getNewGroup();
-                                group.DisplayName = activity;
+                                group.DisplayName = subject;
                                 group.DisplayKey = group.DisplayName;
-                                group.Color = RandomColorGenerator.GetRandomColor(activity);
-                                group.SourceId = activity;
-                                concurrentActivites.Add(activity.ToLower(), group);
+                                group.Color = RandomColorGenerator.GetRandomColor(subject);
+                                group.SourceId = subject;
+                                subjectGroups.Add(subject.ToLower(), group);
                             }
 
-                            calendarActivity.Group = concurrentActivites[activity.ToLower()];
+                            calendarActivity.Group = subjectGroups[subject.ToLower()];
                         }
 
                         var detailsPrefix = Strings.GetString(17107);
@@ -215,8 +213,8 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                             calendarActivity.EndTime = (to < endTime ? to : endTime);
                         }
                         calendarActivities.Add(calendarActivity);
-                        Marshal.ReleaseComObject(event0);
-                        event0 = InvokeComMember(restrictedItems, "GetNext", BindingFlags.InvokeMethod, null);
+                        Marshal.ReleaseComObject(appointment);
+                        appointment = InvokeComMember(restrictedItems, "GetNext", BindingFlags.InvokeMethod, null);
                     }
                     // These are released inside the loop, so each folder's COM objects are freed
                     // before the next calendar is opened.
