@@ -22,7 +22,7 @@ public static partial class JumpListReader
             storage = StgOpenStorageOnILockBytes(lockBytes, 0, STGM_SHARE_EXCLUSIVE, 0, 0);
             try
             {
-                stream = storage.OpenStorage(DestListStreamName, (nint)0, STGM_SHARE_EXCLUSIVE, 0);
+                stream = storage.OpenStream(DestListStreamName, 0, STGM_SHARE_EXCLUSIVE, 0);
             }
             catch (COMException exception) when (exception.HResult == STG_E_FILENOTFOUND)
             {

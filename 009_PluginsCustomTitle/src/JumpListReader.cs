@@ -15,8 +15,8 @@ public static partial class JumpListReader
     [ComImport, Guid("0000000b-0000-0000-C000-000000000046"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
     private interface IStorage
     {
-        IStream OpenStorage([MarshalAs(UnmanagedType.LPWStr)] string pwcsName, uint grfMode, uint reserved1, uint reserved2);
-        IStream OpenStorage([MarshalAs(UnmanagedType.LPWStr)] string pwcsName, nint reserved1, uint grfMode, uint reserved2);
+        IStream CreateStream([MarshalAs(UnmanagedType.LPWStr)] string pwcsName, uint grfMode, uint reserved1, uint reserved2);
+        IStream OpenStream([MarshalAs(UnmanagedType.LPWStr)] string pwcsName, nint reserved1, uint grfMode, uint reserved2);
     }
 
     [ComImport, Guid("0000000a-0000-0000-C000-000000000046"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
